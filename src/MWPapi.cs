@@ -80,7 +80,7 @@ namespace MWP_API
         #region CLASS MEMBER VARIABLES THREAD SAFETY
 
         //Used to serialise Fetch Mail threads
-        static private MWPBridgeDLL m_bridgeDll = null;
+        static private MWPBridgeDLL.MWPBridgeDLL m_bridgeDll = null;
         /// <summary>
         /// These mutexes are static, so every MWPapi instance in the process shares them. Two
         /// instances therefore serialise against each other as well.
@@ -542,7 +542,7 @@ namespace MWP_API
                 // command is accepted while starting.
                 Startdatetime = System.DateTime.Now;
                 IntenalServerReady = false;
-                m_bridgeDll = new MWPBridgeDLL();
+                m_bridgeDll = new MWPBridgeDLL.MWPBridgeDLL();
                 if (m_bridgeDll != null)
                 {
                     // In bridge mode both sockets talk to the bridge object instead of TCP ports.
@@ -1657,7 +1657,7 @@ namespace MWP_API
             // '#' stands in for spaces throughout the command protocol.
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsAdd + " " +
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eAddFriend + " " +
                            EmailAddress;
             return m_CmndSock.SendCmnd(Cmnd);
         }
@@ -1676,7 +1676,7 @@ namespace MWP_API
 
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsFind + " " +
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eFindFriend + " " +
                            EmailAddress;
 
             return m_CmndSock.SendCmnd(Cmnd,10000);
@@ -1705,7 +1705,7 @@ namespace MWP_API
             EmailAddress = EmailAddress.Replace(' ', '#');
             NewEmailAddress = NewEmailAddress.Replace(' ', '#');
 
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsEdit + " " +
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eEditFriend + " " +
                            EmailAddress + " " + NewEmailAddress;
 
             return m_CmndSock.SendCmnd(Cmnd);
@@ -1725,7 +1725,7 @@ namespace MWP_API
 
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsDelete + " " +
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eDeleteFriend + " " +
                            EmailAddress;
             return m_CmndSock.SendCmnd(Cmnd);
         }//EOM
@@ -1740,7 +1740,7 @@ namespace MWP_API
         public string PurgeFriendlist()
         {
             // With no extra arguments, purge clears the whole list.
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsPurge;
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.ePurgeFriendsList;
             
             return m_CmndSock.SendCmnd(Cmnd);
         }
@@ -1755,7 +1755,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public string PurgeFriendlistMaxCount(int MaxCount)
         {
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsPurge;
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.ePurgeFriendsList;
             // MAXCOUNT trims the list to the given number of entries.
             Cmnd += " MAXCOUNT " + MaxCount.ToString();
 
@@ -1772,7 +1772,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public string PurgeFriendlistMaxDays(int MaxDays)
         {
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsPurge;
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.ePurgeFriendsList;
             // MAXDAYS removes entries older than the given number of days.
             Cmnd += " MAXDAYS " + MaxDays.ToString();
 
@@ -1788,7 +1788,7 @@ namespace MWP_API
         public XmlDocument GetFriendsList(int Page, int PageSize,string Pattern)
         {
             // The pattern is appended unescaped, so a space inside it splits into extra tokens.
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsList + " " + 
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eGetFriendsList + " " + 
                             Page.ToString() + " " + PageSize.ToString() + " " + Pattern;
 
             string xml = m_CmndSock.SendCmnd(Cmnd,20000);
@@ -1805,7 +1805,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public XmlDocument ExportFriendsListToFile()
         {
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsExport;
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eExportFriendsList;
 
             string xml = m_CmndSock.SendCmnd(Cmnd, 20000);
             XmlDocument doc = new XmlDocument();
@@ -1818,7 +1818,7 @@ namespace MWP_API
         {
             // The file name is sent as-is without '#' escaping, so a path with spaces is split
             // into separate tokens.
-            string Cmnd = "FRIENDSLIST " + (int)FriendsActionType.eFriendsImport  + " " +
+            string Cmnd = "FRIENDSLIST " + (int)eFriendsCommand.eImportFriendsList  + " " +
                             FileName;
 
             // Append is sent as 1 or 0. 0 is assumed to replace the list.
@@ -1859,7 +1859,7 @@ namespace MWP_API
 
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistAdd + " "
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eAddBlacked + " "
                             +
                            EmailAddress;
             return m_CmndSock.SendCmnd(Cmnd);
@@ -1879,7 +1879,7 @@ namespace MWP_API
 
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistFind + " " +
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eFindBlackend + " " +
                            EmailAddress;
 
             return m_CmndSock.SendCmnd(Cmnd, 10000);
@@ -1908,7 +1908,7 @@ namespace MWP_API
             EmailAddress = EmailAddress.Replace(' ', '#');
             NewEmailAddress = NewEmailAddress.Replace(' ', '#');
 
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistEdit + " " +
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eEditBlackend + " " +
                            EmailAddress + " " + NewEmailAddress;
 
             return m_CmndSock.SendCmnd(Cmnd);
@@ -1928,7 +1928,7 @@ namespace MWP_API
 
             EmailAddress = EmailAddress.Replace(' ', '#');
 
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistDelete + " " +
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eDeleteBlacked + " " +
                            EmailAddress;
             return m_CmndSock.SendCmnd(Cmnd);
         }//EOM
@@ -1942,7 +1942,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public string PurgeBlacklist()
         {
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistPurge;
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.ePurgeBlackList;
             
             return m_CmndSock.SendCmnd(Cmnd);
         }
@@ -1957,7 +1957,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public string PurgeBlacklistMaxCount(int MaxCount)
         {
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistPurge;
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.ePurgeBlackList;
             Cmnd += " MAXCOUNT " + MaxCount.ToString();
 
             return m_CmndSock.SendCmnd(Cmnd);
@@ -1973,7 +1973,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public string PurgeBlacklistMaxDays(int MaxDays)
         {
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistPurge;
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.ePurgeBlackList;
             Cmnd += " MAXDAYS " + MaxDays.ToString();
 
             return m_CmndSock.SendCmnd(Cmnd);
@@ -1987,7 +1987,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public XmlDocument GetBlackList(int Page, int PageSize, string Pattern)
         {
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistList + " " +
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eGetBlackList + " " +
                             Page.ToString() + " " + PageSize.ToString() + " " + Pattern;
 
             string xml = m_CmndSock.SendCmnd(Cmnd,20000);
@@ -2004,7 +2004,7 @@ namespace MWP_API
         /// -------------------------------------------------------------------
         public XmlDocument ExportBlackListToFile()
         {
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistExport;
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eExportBlackList;
 
             string xml = m_CmndSock.SendCmnd(Cmnd, 20000);
             XmlDocument doc = new XmlDocument();
@@ -2016,7 +2016,7 @@ namespace MWP_API
         public XmlDocument ImportBlackListFromFile(string FileName, bool Append)
         {
             // As with friends, the file name is not escaped.
-            string Cmnd = "BLACKLIST " + (int)BlacklistActionType.eBlacklistImport + " " +
+            string Cmnd = "BLACKLIST " + (int)eBlacklistCommand.eImportBlackList + " " +
                             FileName;
 
             if (Append)

@@ -32,7 +32,7 @@ namespace MWP_API
         private Socket m_Sock2 = null;
 
         //DLL instance use only!
-        private static MWPBridgeDLL m_bridgeDll = null;
+        private static MWPBridgeDLL.MWPBridgeDLL m_bridgeDll = null;
         #endregion
         /// <summary>
         /// This constructor leaves m_IP empty, so a socket call would fail in IPAddress.Parse. That
@@ -44,7 +44,7 @@ namespace MWP_API
         /// m_bridgeDll is static. Once one instance is built this way, every instance in the
         /// process, including ones built with an IP and ports, sends through the bridge.
         /// </summary>
-        public MWPcmndSock(MWPapi mwpapi,MWPBridgeDLL bridgeDll)
+        public MWPcmndSock(MWPapi mwpapi,MWPBridgeDLL.MWPBridgeDLL bridgeDll)
         {
             m_MWPapi = mwpapi;
             m_bridgeDll = bridgeDll;

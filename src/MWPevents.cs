@@ -297,7 +297,7 @@ namespace MWP_API
             // The last constructed instance becomes the single static sink. Every static Trigger
             // method and the static queue, thread and counters are shared, so a second instance
             // replaces the sink and starts another worker on the same queue.
-            ApiBase.m_EventSink = ((ApiBase)this);
+            ApiBase.m_EventSink = this;
 
             m_WatchdogThreadStop = false;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 
-using MWController ;
 using System.Security.AccessControl;
 
 namespace MWP_API

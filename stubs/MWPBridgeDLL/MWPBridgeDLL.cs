@@ -1,0 +1,100 @@
+// STAND-IN, NOT THE ENGINE. This is the plain stand-in for the mail engine's in-process bridge
+// (see README.md and shared/ENGINE.md). The engine itself (POP3, IMAP and SMTP clients, the
+// filters, the cache database) is a whole host program and is not rebuilt here: this class answers
+// each command from the command's own words and a small in-memory store, and raises the events
+// that the API dispatches.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+
+namespace MWPBridgeDLL
+{
+    public delegate void CallbackDelegateExternal(String pchString);
+
+    public partial class MWPBridgeDLL : IDisposable
+    {
+        private const string AppVersion = "1.0.0-standin";
+        private const string DbVersion = "1";
+        private const string Ack = "<RESPONSE>ACK</RESPONSE>";
+
+        private readonly object m_Lock = new object();
+        private CallbackDelegateExternal m_Callback = null;
+        private Timer m_WatchDog = null;
+        private bool m_Stopped = false;
+        private string m_DataPath = "";
+
+        public void SetCallbackDelegate(CallbackDelegateExternal callback)
+        {
+            m_Callback = callback;
+        }
+
+        public void Initialise(string ExePath, string DataPath)
+        {
+            m_DataPath = DataPath.Replace('#', ' ');
+            m_Stopped = false;
+            Notify(9, "", "Server ready");
+            m_WatchDog = new Timer(delegate { Notify(-1, "", "WatchDog"); }, null, 1000, 1000);
+        }
+
+        public string SendCommand(string Cmnd)
+        {
+            string[] w = Cmnd.Trim(' ', '\r', '\n').Split(' ');
+            string verb = w[0] + " " + (w.Length > 1 ? w[1] : "");
+            lock (m_Lock)
+            {
+                switch (verb)
+                {
+                    case "MWPCMND VERSION":
+                        return Versions("");
+                }
+                return Ack;
+            }
+        }
+
+        public void Destroy()
+        {
+            lock (m_Lock)
+            {
+                m_Stopped = true;
+                if (m_WatchDog != null) m_WatchDog.Dispose();
+                m_WatchDog = null;
+            }
+        }
+
+        public void Dispose()
+        {
+            Destroy();
+        }
+
+        private static string Versions(string extra)
+        {
+            return "<RESPONSE><APPVER>" + AppVersion + "</APPVER><DBVER>" + DbVersion + "</DBVER>" + extra + "</RESPONSE>";
+        }
+
+        internal static string Esc(string s)
+        {
+            return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        }
+
+        /// <summary>Raises one event: field names and values in pairs.</summary>
+        private void Raise(string kind, params string[] fields)
+        {
+            StringBuilder sb = new StringBuilder("<EVENT><NAME>" + kind + "</NAME><" + kind + ">");
+            for (int i = 0; i + 1 < fields.Length; i += 2)
+                sb.Append("<" + fields[i] + ">" + Esc(fields[i + 1]) + "</" + fields[i] + ">");
+            sb.Append("</" + kind + "></EVENT>");
+            CallbackDelegateExternal cb = m_Callback;
+            lock (m_Lock)
+            {
+                if (m_Stopped || cb == null) return;
+                cb(sb.ToString());
+            }
+        }
+
+        private void Notify(int id, string aid, string msg)
+        {
+            Raise("MWPNOTIFY", "UID", "Notify " + id, "AID", aid, "NOTIFYID", id.ToString(), "ADDMSG", msg);
+        }
+    }
+}

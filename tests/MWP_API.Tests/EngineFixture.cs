@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using MWP_API;
+using Xunit;
+
+namespace MWP_API.Tests
+{
+    /// <summary>Keeps every callback it gets, so a test can wait for the one it expects.</summary>
+    public class RecordingEvents : MWPevents
+    {
+        public readonly List<object> Got = new List<object>();
+
+        void Keep(object e) { lock (Got) Got.Add(e); }
+
+        public override void OnWatchDogTick(object sender, bool State) { Keep(State); }
+        public override void OnServerReady(object sender, TimeSpan ReadyTimeSpan) { Keep(ReadyTimeSpan); }
+        public override void OnFetchEmail(object sender, FetchMailEventArgs e) { Keep(e); }
+        public override void OnDeleteEmail(object sender, DeleteMailEventArgs e) { Keep(e); }
+        public override void OnWashedEmail(object sender, WashedMailEventArgs e) { Keep(e); }
+        public override void OnException(object sender, MWPexceptionEventArgs e) { Keep(e); }
+        public override void OnMessage(object sender, MWPmessageEventArgs e) { Keep(e); }
+        public override void OnFetchDone(object sender, MWPfetchDoneEventArgs e) { Keep(e); }
+        public override void OnDeleteDone(object sender, MWPdeleteDoneEventArgs e) { Keep(e); }
+        public override void OnNotify(object sender, MWPnotifyEventArgs e) { Keep(e); }
+        public override void OnSentEmail(object sender, MWPsentMailEventArgs e) { Keep(e); }
+        public override void OnSendDone(object sender, MWPsendDoneEventArgs e) { Keep(e); }
+        public override void OnWashDone(object sender, MWPwashDoneEventArgs e) { Keep(e); }
+        public override void OnRegExEmail(object sender, RegExEventArgs e) { Keep(e); }
+        public override void OnEvent(object sender, XmlDocument doc) { Keep(doc); }
+        public override void OnDatabaseUpgradeEvent(object sender, XmlDocument doc, string ActionID, string Message) { Keep(Message); }
+
+        public void Clear() { lock (Got) Got.Clear(); }
+
+        /// <summary>All callbacks of type T that match, once at least one has come (or 5 s passed).</summary>
+        public List<T> WaitFor<T>(Func<T, bool> match, int count = 1)
+        {
+            DateTime end = DateTime.Now.AddSeconds(5);
+            while (true)
+            {
+                List<T> found = new List<T>();
+                lock (Got)
+                    foreach (object o in Got)
+                        if (o is T && match((T)o)) found.Add((T)o);
+                if (found.Count >= count || DateTime.Now > end) return found;
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Waits until no callback has come for a little while.</summary>
+        public void Settle()
+        {
+            int last = -1;
+            while (true)
+            {
+                Thread.Sleep(150);
+                int now;
+                lock (Got) now = Got.Count;
+                if (now == last) return;
+                last = now;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One started API for the whole test project: the API keeps much of its state in static
+    /// fields, so it is started once, through StartApi and the bridge, as a client does.
+    /// </summary>
+    public class EngineFixture : IDisposable
+    {
+        public readonly string DataPath;
+        public readonly MWPapi Api;
+        public readonly RecordingEvents Events;
+        public readonly int StartResult;
+
+        public EngineFixture()
+        {
+            DataPath = Path.Combine(Path.GetTempPath(), "mwp_tests_" + Guid.NewGuid().ToString("N")) + "/";
+            Api = new MWPapi("127.0.0.1", 7007, 7010, 7008, 7009, DataPath, true, true);
+            Events = new RecordingEvents();
+            StartResult = Api.StartApi(30);
+        }
+
+        public void Dispose()
+        {
+            Api.Shutdown(5);
+            Events.Shutdown();
+        }
+    }
+
+    [CollectionDefinition("engine")]
+    public class EngineCollection : ICollectionFixture<EngineFixture> { }
+}
