@@ -797,6 +797,7 @@ namespace MWP_API
             m_ChangeMutex.WaitOne();
 
             int count = m_RegExList.Count;
+            if (ChangeServer) m_mwapi.DeleteRegEx(FilterName);
 
             for (int i = 0; i < count; i++)
             {
@@ -807,7 +808,6 @@ namespace MWP_API
                     return;
                 }
             }
-            if (ChangeServer) m_mwapi.DeleteRegEx(FilterName);
 
             m_ChangeMutex.ReleaseMutex();
         }
@@ -824,6 +824,7 @@ namespace MWP_API
                 if (m_RegExList[i].FilterName == rx.FilterName)
                 {
                     m_RegExList[i] = rx;
+                    if (ChangeServer) m_mwapi.AddRegEx(rx);
                     m_ChangeMutex.ReleaseMutex();
                     return;
                 }

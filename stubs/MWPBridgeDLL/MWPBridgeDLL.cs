@@ -37,18 +37,43 @@ namespace MWPBridgeDLL
             m_WatchDog = new Timer(delegate { Notify(-1, "", "WatchDog"); }, null, 1000, 1000);
         }
 
+        /// <summary>
+        /// Answers one command line: its words are split at each space, so that every field keeps
+        /// the place that the API's method gave it; '#' in a field stands for a space.
+        /// </summary>
         public string SendCommand(string Cmnd)
         {
-            string[] w = Cmnd.Trim(' ', '\r', '\n').Split(' ');
-            string verb = w[0] + " " + (w.Length > 1 ? w[1] : "");
+            Words w = new Words(Cmnd.Trim('\r', '\n').Split(' '));
             lock (m_Lock)
             {
-                switch (verb)
+                switch (w[0])
                 {
-                    case "MWPCMND VERSION":
-                        return Versions("");
+                    case "MWPCMND": if (w[1] == "VERSION") return Versions(""); break;
+                    case "FRIENDSLIST": return AddressList(m_Friends, "FRIENDSLIST", "FriendsList.txt", w);
+                    case "BLACKLIST": return AddressList(m_Black, "BLACKLIST", "BlackList.txt", w);
+                    case "EXCLUTIONS": return Exclutions(w);
+                    case "SETTINGS": return Settings(w);
+                    case "FILTER": return Filter(w);
                 }
                 return Ack;
+            }
+        }
+
+        /// <summary>The words of a command; a place past the end reads as "".</summary>
+        internal class Words
+        {
+            private readonly string[] m_Words;
+            public Words(string[] words) { m_Words = words; }
+            public string this[int i] { get { return i < m_Words.Length ? m_Words[i].Trim('\r', '\n') : ""; } }
+            public int Count { get { return m_Words.Length; } }
+            public int Int(int i) { int n; return int.TryParse(this[i], out n) ? n : 0; }
+            public string Text(int i) { return this[i].Replace('#', ' '); }
+            /// <summary>The non-empty words from place i on.</summary>
+            public List<string> From(int i)
+            {
+                List<string> l = new List<string>();
+                for (; i < m_Words.Length; i++) if (this[i] != "") l.Add(this[i]);
+                return l;
             }
         }
 

@@ -4,10 +4,25 @@ using System.IO;
 using System.Threading;
 using System.Xml;
 using MWP_API;
+using System.Linq;
 using Xunit;
+using Xunit.Abstractions;
+
+// The API's state is static: the collections run one after the other, in name order, so that the
+// ones that shut the API down and start it again ("restart") come last.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("MWP_API.Tests.ByName", "MWP_API.Tests")]
 
 namespace MWP_API.Tests
 {
+    public class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        {
+            return collections.OrderBy(c => c.DisplayName);
+        }
+    }
+
     /// <summary>Keeps every callback it gets, so a test can wait for the one it expects.</summary>
     public class RecordingEvents : MWPevents
     {
@@ -92,4 +107,8 @@ namespace MWP_API.Tests
 
     [CollectionDefinition("engine")]
     public class EngineCollection : ICollectionFixture<EngineFixture> { }
+
+    /// <summary>Tests that shut the API down and start it again: they run after all the others.</summary>
+    [CollectionDefinition("restart")]
+    public class RestartCollection : ICollectionFixture<EngineFixture> { }
 }
