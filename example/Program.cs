@@ -51,6 +51,11 @@ namespace Example
             Console.WriteLine("Version: " + api.Version());
             Console.WriteLine("AddFriend: " + api.AddFriend("friend@example.com"));
 
+            string mail = "From: friend@example.com\r\nTo: me@example.com\r\nSubject: Hello\r\n\r\nHi there\r\n";
+            Console.WriteLine("CacheEmail: " + api.CacheEmail("home", mail).OuterXml);
+            Console.WriteLine("QuePOP3accountFetch: " + api.QuePOP3accountFetch("Home", "home", "pop.example.com", 110, "me", "secret",
+                eLoginType.ePOP3_Clear, eSSLmode.eNotSSL, 0, 50, true, eOptionBits.eNoOptions));
+
             Thread.Sleep(2000);
 
             MWPlogs.Shutdown();

@@ -1461,10 +1461,10 @@ namespace MWP_API
                     "<DT>" + DateTime.Now.ToUniversalTime().ToString() + "</DT>" +
                     "<MWPEXCEPTION>" +
                     "<UID>" + exceptionID + "</UID>" +
-                    "<AID>" + AID + "</AID>" +
-                    "<SOURCE>" + Source + "</SOURCE>" +
-                    "<MESSAGE>" + Message + "</MESSAGE>" +
-                    "<ADDTXT>" + AddTxt + "</ADDTXT>" +
+                    "<AID>" + Util.FastXmlEncode(AID) + "</AID>" +
+                    "<SOURCE>" + Util.FastXmlEncode(Source) + "</SOURCE>" +
+                    "<MESSAGE>" + Util.FastXmlEncode(Message) + "</MESSAGE>" +
+                    "<ADDTXT>" + Util.FastXmlEncode(AddTxt) + "</ADDTXT>" +
                     "</MWPEXCEPTION>" +
                     "</EVENT>";
 

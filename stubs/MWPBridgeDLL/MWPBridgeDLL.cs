@@ -54,9 +54,20 @@ namespace MWPBridgeDLL
                     case "EXCLUTIONS": return Exclutions(w);
                     case "SETTINGS": return Settings(w);
                     case "FILTER": return Filter(w);
+                    case "CACHEMSG": return CacheMsg(w);
+                    case "GETCACHEDEMAIL": return GetCachedEmail(w);
+                    case "FETCHMAIL": return FetchMail(w);
+                    case "TESTACCOUNT": return TestAccount(w);
+                    case "DELETEMAIL": return DeleteMail(w);
+                    case "ABORTMAILACTIONS": return Ack; // nothing runs in the background here
                 }
                 return Ack;
             }
+        }
+
+        private static string Unknown(Words w)
+        {
+            return "<EXCEPTION>Unknown command " + Esc(w[0] + " " + w[1]) + "</EXCEPTION>";
         }
 
         /// <summary>The words of a command; a place past the end reads as "".</summary>

@@ -35,6 +35,8 @@ namespace MWP_API.Tests
         public override void OnFetchEmail(object sender, FetchMailEventArgs e) { Keep(e); }
         public override void OnDeleteEmail(object sender, DeleteMailEventArgs e) { Keep(e); }
         public override void OnWashedEmail(object sender, WashedMailEventArgs e) { Keep(e); }
+        public override void OnRBL_Email(object sender, RBL_EventArgs e) { Keep(e); }
+        public override void OnFirstAlertEmail(object sender, FirstAlertEventArgs e) { Keep(e); }
         public override void OnException(object sender, MWPexceptionEventArgs e) { Keep(e); }
         public override void OnMessage(object sender, MWPmessageEventArgs e) { Keep(e); }
         public override void OnFetchDone(object sender, MWPfetchDoneEventArgs e) { Keep(e); }
@@ -44,39 +46,62 @@ namespace MWP_API.Tests
         public override void OnSendDone(object sender, MWPsendDoneEventArgs e) { Keep(e); }
         public override void OnWashDone(object sender, MWPwashDoneEventArgs e) { Keep(e); }
         public override void OnRegExEmail(object sender, RegExEventArgs e) { Keep(e); }
-        public override void OnEvent(object sender, XmlDocument doc) { Keep(doc); }
+        public override void OnEvent(object sender, XmlDocument doc)
+        {
+            // The worker loads every event into the same document, so keep a copy.
+            Keep(doc.Clone());
+            if (doc.SelectSingleNode("EVENT/NAME").InnerText == "HOLD") m_Gate.WaitOne(5000);
+        }
         public override void OnDatabaseUpgradeEvent(object sender, XmlDocument doc, string ActionID, string Message) { Keep(Message); }
 
-        public void Clear() { lock (Got) Got.Clear(); }
+        readonly ManualResetEvent m_Gate = new ManualResetEvent(false);
 
-        /// <summary>All callbacks of type T that match, once at least one has come (or 5 s passed).</summary>
+        /// <summary>Lets the events already queued come, then forgets every callback so far.</summary>
+        public void Clear()
+        {
+            Drain();
+            lock (Got) Got.Clear();
+        }
+
+        /// <summary>All callbacks of type T that match, once count of them have come (or 5 s passed).</summary>
         public List<T> WaitFor<T>(Func<T, bool> match, int count = 1)
         {
             DateTime end = DateTime.Now.AddSeconds(5);
             while (true)
             {
-                List<T> found = new List<T>();
-                lock (Got)
-                    foreach (object o in Got)
-                        if (o is T && match((T)o)) found.Add((T)o);
+                List<T> found = Now(match);
                 if (found.Count >= count || DateTime.Now > end) return found;
                 Thread.Sleep(20);
             }
         }
 
-        /// <summary>Waits until no callback has come for a little while.</summary>
-        public void Settle()
+        public List<T> Now<T>(Func<T, bool> match)
         {
-            int last = -1;
-            while (true)
-            {
-                Thread.Sleep(150);
-                int now;
-                lock (Got) now = Got.Count;
-                if (now == last) return;
-                last = now;
-            }
+            List<T> found = new List<T>();
+            lock (Got)
+                foreach (object o in Got)
+                    if (o is T && match((T)o)) found.Add((T)o);
+            return found;
         }
+
+        /// <summary>Queues a marker and waits until the worker reaches it, so every event queued before has been dispatched.</summary>
+        public void Drain() { Mark("MARK"); }
+
+        /// <summary>Stops the worker at a HOLD event until Release, so that events queue up behind it.</summary>
+        public void Hold()
+        {
+            m_Gate.Reset();
+            Mark("HOLD");
+        }
+
+        void Mark(string name)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            PushEventStack("<EVENT><NAME>" + name + "</NAME><ID>" + id + "</ID></EVENT>");
+            WaitFor<XmlDocument>(d => d.SelectSingleNode("EVENT/ID") != null && d.SelectSingleNode("EVENT/ID").InnerText == id);
+        }
+
+        public void Release() { m_Gate.Set(); }
     }
 
     /// <summary>
