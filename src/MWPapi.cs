@@ -640,6 +640,7 @@ namespace MWP_API
                 InitExclutionListXml();
                 InitRemoveCacheItemsList();
                 InitCachedXtraDataItemsList();
+                InitAssignCorpusItemsList();
                 app.PersistSettings();
             }
             catch (Exception ex)

@@ -162,6 +162,9 @@ namespace MWPBridgeDLL
             {
                 case "WORDLIST": return WordList(w);
                 case "REGEX": return RegexCommand(w);
+                case "ASSIGN":
+                case "GROUPASSIGN": return Assign(w);
+                case "TEST": return FilterTest(w);
                 case "FILTERSETTING":
                     m_FilterSettings[w[2] + " " + w[3]] = string.Join(" ", w.From(4).ToArray());
                     return Ack;

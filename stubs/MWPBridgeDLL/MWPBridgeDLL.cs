@@ -60,6 +60,9 @@ namespace MWPBridgeDLL
                     case "TESTACCOUNT": return TestAccount(w);
                     case "DELETEMAIL": return DeleteMail(w);
                     case "ABORTMAILACTIONS": return Ack; // nothing runs in the background here
+                    case "RECYCLEBIN": return RecycleBin(w);
+                    case "SENDMAIL":
+                    case "REPORTING": return SendMail(w);
                 }
                 return Ack;
             }

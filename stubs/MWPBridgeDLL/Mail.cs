@@ -153,18 +153,23 @@ namespace MWPBridgeDLL
             return Ack;
         }
 
-        /// <summary>The first regex filter whose expression hits the message's fields, or null.</summary>
+        /// <summary>
+        /// Runs the regex filters in order on their fields (OR: any field hits, AND: all, NOT: none),
+        /// stopping at an exit-on-hit filter that hits: that one, else the first that hit, or null.
+        /// </summary>
         private RegexFilter RegexHit(Message m)
         {
+            RegexFilter first = null;
             foreach (RegexFilter f in m_Regex)
             {
                 List<bool> hits = f.Fields.Select(field => Regex.IsMatch(Field(m, field), f.Expression, RegexOptions.IgnoreCase)).ToList();
                 bool hit = f.Action == "AND" ? hits.Count > 0 && hits.All(h => h)
                          : f.Action == "NOT" ? !hits.Any(h => h)
                          : hits.Any(h => h);
-                if (hit) return f;
+                if (hit && f.ExitOnHit == "1") return f;
+                if (hit && first == null) first = f;
             }
-            return null;
+            return first;
         }
 
         private static string Field(Message m, string field)

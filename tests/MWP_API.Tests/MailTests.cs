@@ -14,9 +14,9 @@ namespace MWP_API.Tests
         readonly MWPapi api;
         public MailTests(EngineFixture fixture) { f = fixture; api = fixture.Api; }
 
-        public static string Mail(string from, string subject, string body = "hello there")
+        public static string Mail(string from, string subject, string body = "hello there", string date = "Tue, 10 Mar 2026 12:15:00 +0000")
         {
-            return "From: " + from + "\r\nTo: me@home.com\r\nSubject: " + subject + "\r\nDate: Tue, 10 Mar 2026 09:15:00 +0000\r\n\r\n" + body + "\r\n";
+            return "From: " + from + "\r\nTo: me@home.com\r\nSubject: " + subject + "\r\nDate: " + date + "\r\n\r\n" + body + "\r\n";
         }
 
         public static string Cache(MWPapi api, string account, string mail)
