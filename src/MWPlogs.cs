@@ -83,18 +83,17 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// The marker holds month-day-year. This swaps it to day/month/year before parsing, so the
-        /// result depends on the current culture's date order. When there is no marker the string
-        /// is empty, the Split gives one part, and the indexing throws while the mutex is still
-        /// held.
+        /// The marker holds month-day-year, parsed as month/day/year with the invariant culture,
+        /// whatever the machine's date order. When there is no marker the string is empty, the
+        /// Split gives one part, and the indexing throws while the mutex is still held.
         /// </summary>
         public DateTime GetStoredCrashDate()
         {
             m_LogDateMutex.WaitOne();
             string DtGot = GetCrashDate();
             string[] strDt = DtGot.Split('-');
-            string UsDate = string.Format("{0}/{1}/{2}", strDt[1], strDt[0], strDt[2]);
-            DateTime dt = System.Convert.ToDateTime(UsDate);
+            string UsDate = string.Format("{0}/{1}/{2}", strDt[0], strDt[1], strDt[2]);
+            DateTime dt = System.Convert.ToDateTime(UsDate, System.Globalization.CultureInfo.InvariantCulture);
 
             m_LogDateMutex.ReleaseMutex();
             return dt;
@@ -192,6 +191,7 @@ namespace MWP_API
                 if (stResp == "<RESPONSE>ACK</RESPONSE>")
                 {   //Save account
                     m_AutoLogAccountSet = true;
+                    ToFile("AutoLogAccount.txt", stCommand);
                 }
                 else m_AutoLogAccountSet = false; ;
                 return stResp;
@@ -238,7 +238,11 @@ namespace MWP_API
                 if(UseSSL) stCommand += "1 "; else stCommand += "0 ";
 
                 string stResp = m_mwapi.SendCommand(stCommand, 10000);  //***** 10 sec inliude for dialer launch
-                if (stResp == "<RESPONSE>ACK</RESPONSE>") m_ManualLogAccountSet = true;
+                if (stResp == "<RESPONSE>ACK</RESPONSE>")
+                {   //Save account
+                    m_ManualLogAccountSet = true;
+                    ToFile("ManualLogAccount.txt", stCommand);
+                }
                 else m_ManualLogAccountSet = false; ;
                 return stResp;
             }

@@ -48,7 +48,8 @@ namespace MWPBridgeDLL
             {
                 switch (w[0])
                 {
-                    case "MWPCMND": if (w[1] == "VERSION") return Versions(""); break;
+                    case "MWPCMND": return MwpCmnd(w);
+                    case "LOGS": return Logs(w);
                     case "FRIENDSLIST": return AddressList(m_Friends, "FRIENDSLIST", "FriendsList.txt", w);
                     case "BLACKLIST": return AddressList(m_Black, "BLACKLIST", "BlackList.txt", w);
                     case "EXCLUTIONS": return Exclutions(w);
@@ -64,7 +65,7 @@ namespace MWPBridgeDLL
                     case "SENDMAIL":
                     case "REPORTING": return SendMail(w);
                 }
-                return Ack;
+                return Unknown(w);
             }
         }
 
