@@ -223,6 +223,10 @@ namespace MWP_API.Tests
             Assert.Equal(1, MWPapi.FetchThreadCount);
             Assert.Equal(Ack, api.AbortMailActionsKillThreads());
             Assert.Equal(0, MWPapi.FetchThreadCount);
+            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><UID>x</UID><AID>k</AID><NOTIFYID>21</NOTIFYID><ADDMSG></ADDMSG></MWPNOTIFY></EVENT>");
+            Assert.Equal(1, MWPapi.WashThreadCount);
+            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><UID>x</UID><AID>k</AID><NOTIFYID>22</NOTIFYID><ADDMSG></ADDMSG></MWPNOTIFY></EVENT>");
+            Assert.Equal(0, MWPapi.WashThreadCount);
             Assert.Equal(Ack, api.AbortMailActions());
             Assert.Equal(Ack, api.AbortFetchMailActions());
             Assert.Equal(Ack, api.AbortFetchAndWashMailActions());
