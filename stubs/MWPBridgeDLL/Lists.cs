@@ -42,6 +42,13 @@ namespace MWPBridgeDLL
             return list.FirstOrDefault(e => string.Equals(e.Address, address, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>Keeps the newest count entries of the list, by the time they were added.</summary>
+        private static void KeepNewest(List<Entry> list, int count)
+        {
+            List<Entry> keep = list.OrderBy(e => e.Added).Skip(Math.Max(0, list.Count - count)).ToList();
+            list.RemoveAll(e => !keep.Contains(e));
+        }
+
         /// <summary>FRIENDSLIST and BLACKLIST: op 0 delete, 1 add, 2 list, 3 find, 4 edit, 5 export, 6 import, 7 purge.</summary>
         private string AddressList(List<Entry> list, string root, string exportName, Words w)
         {
@@ -87,10 +94,7 @@ namespace MWPBridgeDLL
                     return "<RESPONSE><COUNT>" + count + "</COUNT></RESPONSE>";
                 case 7:
                     if (w[2] == "MAXCOUNT")
-                    {
-                        List<Entry> keep = list.OrderBy(e => e.Added).Skip(Math.Max(0, list.Count - w.Int(3))).ToList();
-                        list.RemoveAll(e => !keep.Contains(e));
-                    }
+                        KeepNewest(list, w.Int(3));
                     else if (w[2] == "MAXDAYS")
                         list.RemoveAll(e => e.Added < DateTime.Now.AddDays(-w.Int(3)));
                     else
@@ -113,11 +117,11 @@ namespace MWPBridgeDLL
             string cmd = w[1];
             if (cmd == "SET")
             {
-                List<string> v = w.From(3);
+                List<string> v = w.From(3).Select(x => x.Replace('#', ' ')).ToList();
                 for (int i = 0; i + 1 < v.Count; i += 2)
                 {
-                    m_Settings.RemoveAll(p => p.Key == v[i].Replace('#', ' '));
-                    m_Settings.Add(new KeyValuePair<string, string>(v[i].Replace('#', ' '), v[i + 1].Replace('#', ' ')));
+                    m_Settings.RemoveAll(p => p.Key == v[i]);
+                    m_Settings.Add(new KeyValuePair<string, string>(v[i], v[i + 1]));
                 }
                 return Ack;
             }

@@ -37,12 +37,8 @@ namespace MWPBridgeDLL
                     m_Messages.RemoveRange(0, Math.Max(0, m_Messages.Count - w.Int(2)));
                     List<Message> marked = m_Messages.Where(m => m.Corpus >= 0).ToList();
                     foreach (Message m in marked.Take(Math.Max(0, marked.Count - w.Int(3)))) m.Corpus = -1;
-                    foreach (List<Entry> list in new[] { m_Friends, m_Black })
-                    {
-                        int keep = list == m_Friends ? w.Int(4) : w.Int(5);
-                        List<Entry> newest = list.OrderBy(e => e.Added).Skip(Math.Max(0, list.Count - keep)).ToList();
-                        list.RemoveAll(e => !newest.Contains(e));
-                    }
+                    KeepNewest(m_Friends, w.Int(4));
+                    KeepNewest(m_Black, w.Int(5));
                     Notify(42, "DBUPGRADE", string.Format("Kept {0} messages, {1} corpus marks, {2} friends, {3} blacklist entries",
                         m_Messages.Count, m_Messages.Count(m => m.Corpus >= 0), m_Friends.Count, m_Black.Count));
                     return Ack;

@@ -80,7 +80,6 @@ namespace MWPBridgeDLL
             private readonly string[] m_Words;
             public Words(string[] words) { m_Words = words; }
             public string this[int i] { get { return i < m_Words.Length ? m_Words[i].Trim('\r', '\n') : ""; } }
-            public int Count { get { return m_Words.Length; } }
             public int Int(int i) { int n; return int.TryParse(this[i], out n) ? n : 0; }
             public string Text(int i) { return this[i].Replace('#', ' '); }
             /// <summary>The non-empty words from place i on.</summary>
