@@ -52,6 +52,15 @@ namespace MWPBridgeDLL
             return Path.Combine(Path.Combine(m_DataPath, "logs"), "logs_" + day.ToString("MM-dd-yyyy", CultureInfo.InvariantCulture));
         }
 
+        /// <summary>The API's log writer may be appending: a reader that denied writes would make it throw and stop.</summary>
+        private static IEnumerable<string> ReadShared(string file)
+        {
+            List<string> lines = new List<string>();
+            using (StreamReader r = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                for (string line = r.ReadLine(); line != null; line = r.ReadLine()) lines.Add(line);
+            return lines;
+        }
+
         private string Logs(Words w)
         {
             string kind = w[1].StartsWith("AUTO") ? "AUTO" : "MANUAL";
@@ -84,7 +93,7 @@ namespace MWPBridgeDLL
                         string file = Path.Combine(LogFolder(day), "MWPapi.log");
                         sb.Append("---- " + w[5 + i] + " ----\r\n");
                         if (File.Exists(file))
-                            foreach (string line in File.ReadAllLines(file).Reverse().Take(lines).Reverse()) sb.Append(line + "\r\n");
+                            foreach (string line in ReadShared(file).Reverse().Take(lines).Reverse()) sb.Append(line + "\r\n");
                     }
                     m_Previews[kind] = sb.ToString();
                     return "<PREVIEW>" + Esc(m_Previews[kind]) + "</PREVIEW>";

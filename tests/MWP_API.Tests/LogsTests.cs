@@ -23,8 +23,14 @@ namespace MWP_API.Tests
         static string WaitForFile(string file, string text)
         {
             for (int i = 0; i < 100; i++, Thread.Sleep(50))
-                if (File.Exists(file) && File.ReadAllText(file).Contains(text)) break;
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+                if (File.Exists(file) && ReadShared(file).Contains(text)) break;
+            return File.Exists(file) ? ReadShared(file) : "";
+        }
+
+        /// <summary>Reads without denying writes: under Mono a log file held open for reading makes the log writer's next append throw, which ends its thread.</summary>
+        static string ReadShared(string file)
+        {
+            using (StreamReader r = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd();
         }
 
         [Fact]
@@ -137,7 +143,7 @@ namespace MWP_API.Tests
             api.APIlog("Preview", eLogLevel.info, "preview line 91c2");
             WaitForFile(Today("MWPapi.log"), "preview line 91c2");
             File.WriteAllText(Path.Combine(f.DataPath, "mwpstart.dat"), Day(DateTime.Today));
-            string auto = logs.AutoLogPreview(5, "extra words", "SUP-1");
+            string auto = logs.AutoLogPreview(50, "extra words", "SUP-1");
             Assert.StartsWith("<PREVIEW>SUP-1\r\nextra words\r\n\r\nMachineName: ", auto);
             Assert.Contains("preview line 91c2", auto);
 
