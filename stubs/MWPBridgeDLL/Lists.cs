@@ -216,12 +216,12 @@ namespace MWPBridgeDLL
             switch (w[2])
             {
                 case "ADD":
-                    AddFilter(Encoding.UTF8.GetString(Convert.FromBase64String(w[3])));
+                    AddFilter(FromBase64(w[3]));
                     break;
                 case "SYNCALL":
                     m_Regex.Clear();
                     foreach (string line in Encoding.GetEncoding("iso-8859-1").GetString(Convert.FromBase64String(w[3])).Split('\n'))
-                        if (line.Trim() != "") AddFilter(Encoding.UTF8.GetString(Convert.FromBase64String(line.Trim())));
+                        if (line.Trim() != "") AddFilter(FromBase64(line.Trim()));
                     break;
                 case "DEL": m_Regex.RemoveAll(f => f.Name == w[3]); break;
                 case "CLEAR": m_Regex.Clear(); break;

@@ -14,7 +14,9 @@ namespace MWPBridgeDLL
         {
             public string Account = "";
             public string Uid = "";
-            public string Raw = "";
+            public readonly string Raw;
+            /// <summary>The header block: the lines before the first empty one.</summary>
+            public readonly string HeaderBlock;
             public string From = "";
             public string To = "";
             public string Subject = "";
@@ -30,24 +32,16 @@ namespace MWPBridgeDLL
                 Account = account;
                 Uid = uid;
                 Raw = raw;
+                int end = raw.IndexOf("\n\n");
+                int crlf = raw.IndexOf("\r\n\r\n");
+                if (crlf >= 0 && (end < 0 || crlf < end)) end = crlf;
+                HeaderBlock = end < 0 ? raw : raw.Substring(0, end);
                 Size = System.Text.Encoding.UTF8.GetByteCount(raw);
                 From = Header("From");
                 To = Header("To");
                 Subject = Header("Subject");
                 DateTime d;
                 if (DateTime.TryParse(Header("Date"), CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) Date = d;
-            }
-
-            /// <summary>The header block: the lines before the first empty one.</summary>
-            public string HeaderBlock
-            {
-                get
-                {
-                    int end = Raw.IndexOf("\n\n");
-                    int crlf = Raw.IndexOf("\r\n\r\n");
-                    if (crlf >= 0 && (end < 0 || crlf < end)) end = crlf;
-                    return end < 0 ? Raw : Raw.Substring(0, end);
-                }
             }
 
             public string Body
