@@ -38,9 +38,11 @@ namespace MWP_API.Tests
             };
         }
 
-        public string[] All()
+        public string[] All() { return Listed(0, 0, ""); }
+
+        public string[] Listed(int page, int size, string pattern)
         {
-            return List(0, 0, "").SelectNodes(Root + "/EMAIL").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+            return Nodes.Texts(List(page, size, pattern), Root + "/EMAIL");
         }
     }
 
@@ -128,12 +130,11 @@ namespace MWP_API.Tests
             foreach (string a in new[] { "a1@five.com", "a2@five.com", "b3@five.com", "a4@five.com", "b5@five.com" })
                 l.Add(a);
 
-            Func<XmlDocument, string[]> addresses = d => d.SelectNodes(l.Root + "/EMAIL").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
-            Assert.Equal(new[] { "b3@five.com", "a4@five.com" }, addresses(l.List(1, 2, "")));
-            Assert.Equal(new[] { "b5@five.com" }, addresses(l.List(2, 2, "*")));
-            Assert.Equal(5, addresses(l.List(0, 0, "*")).Length);
-            Assert.Equal(new[] { "b3@five.com", "b5@five.com" }, addresses(l.List(0, 0, "B")));
-            Assert.Equal(new[] { "b5@five.com" }, addresses(l.List(1, 1, "b")));
+            Assert.Equal(new[] { "b3@five.com", "a4@five.com" }, l.Listed(1, 2, ""));
+            Assert.Equal(new[] { "b5@five.com" }, l.Listed(2, 2, "*"));
+            Assert.Equal(5, l.Listed(0, 0, "*").Length);
+            Assert.Equal(new[] { "b3@five.com", "b5@five.com" }, l.Listed(0, 0, "B"));
+            Assert.Equal(new[] { "b5@five.com" }, l.Listed(1, 1, "b"));
         }
     }
 }

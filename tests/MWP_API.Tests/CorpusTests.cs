@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Xml;
 using MWP_API;
 using Xunit;
 
@@ -12,11 +11,6 @@ namespace MWP_API.Tests
         readonly EngineFixture f;
         readonly MWPapi api;
         public CorpusTests(EngineFixture fixture) { f = fixture; api = fixture.Api; }
-
-        string[] Shown(eRecycleBinAction filter, string account)
-        {
-            return api.GetRecycleBin(0, 0, filter, account).SelectNodes("RECYCLEBIN/EMAIL/UID").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
-        }
 
         [Fact]
         public void AssignedMessagesBuildTheWordLists()
@@ -32,12 +26,12 @@ namespace MWP_API.Tests
             api.AddToAssignCorpusItemsList("Corp", "acorp", g1, eFilterAssign.eNotSpam);
             Assert.True(api.RemoveFromAssignCorpusItemsList("anything", g1));
             Assert.False(api.RemoveFromAssignCorpusItemsList("acorp", "9999"));
-            Assert.Equal(new[] { s2, g1 }, api.AssignCorpusItemsXml().SelectNodes("ASSIGNLIST/ASSIGNMENT/UID").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(new[] { s2, g1 }, Nodes.Texts(api.AssignCorpusItemsXml(), "ASSIGNLIST/ASSIGNMENT/UID"));
             Assert.Equal("1", api.AssignCorpusItemsXml().SelectSingleNode("ASSIGNLIST/ASSIGNMENT[2]/CORPUS").InnerText);
             Assert.Equal(Ack, api.DoAssignCorpusItems());
 
-            Assert.Equal(new[] { s1, s2 }, Shown(eRecycleBinAction.eRecycleBinShowSpam, "acorp"));
-            Assert.Equal(new[] { g1 }, Shown(eRecycleBinAction.eRecycleBinShowNotSpam, "acorp"));
+            Assert.Equal(new[] { s1, s2 }, RecycleBinTests.Shown(api, eRecycleBinAction.eRecycleBinShowSpam, "acorp"));
+            Assert.Equal(new[] { g1 }, RecycleBinTests.Shown(api, eRecycleBinAction.eRecycleBinShowNotSpam, "acorp"));
 
             string spam = api.GetSpamWordList();
             Assert.Contains("<WORD>zqwin 2</WORD>", spam);

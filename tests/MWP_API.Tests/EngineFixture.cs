@@ -104,6 +104,15 @@ namespace MWP_API.Tests
         public void Release() { m_Gate.Set(); }
     }
 
+    public static class Nodes
+    {
+        /// <summary>The inner texts of the nodes that path selects.</summary>
+        public static string[] Texts(XmlNode doc, string path)
+        {
+            return doc.SelectNodes(path).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+        }
+    }
+
     /// <summary>
     /// One started API for the whole test project: the API keeps much of its state in static
     /// fields, so it is started once, through StartApi and the bridge, as a client does.

@@ -13,7 +13,7 @@ namespace MWP_API.Tests
         readonly EngineFixture f;
         public EventTests(EngineFixture fixture) { f = fixture; }
 
-        static string Ev(string kind, params string[] fields)
+        public static string Ev(string kind, params string[] fields)
         {
             string x = "<EVENT><NAME>" + kind + "</NAME><" + kind + ">";
             for (int i = 0; i + 1 < fields.Length; i += 2) x += "<" + fields[i] + ">" + fields[i + 1] + "</" + fields[i] + ">";
@@ -89,42 +89,30 @@ namespace MWP_API.Tests
             off(b => e.ExceptionEventEnable = b, new[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 0, 0, all });
         }
 
-        [Fact]
-        public void PurgeDropsOnlyTheQueuedEventsOfItsKind()
+        /// <summary>Queues one event of each kind behind a hold, runs the purges, then lets the rest through.</summary>
+        void PurgeQueued(params Action[] purges)
         {
             f.Events.Clear();
             f.Events.Hold();
             foreach (string k in Kinds) MWPevents.PushEventStack(k);
-            f.Events.PurgeFetchEvents();
-            f.Events.PurgeWashEvents();
-            f.Events.PurgeDeleteEvents();
-            f.Events.PurgeSentMailEvents();
-            f.Events.PurgeFetchDoneEvents();
-            f.Events.PurgeNotifyEvents();
+            foreach (Action purge in purges) purge();
             f.Events.Release();
             f.Events.Drain();
+        }
+
+        [Fact]
+        public void PurgeDropsOnlyTheQueuedEventsOfItsKind()
+        {
+            RecordingEvents events = f.Events;
+            PurgeQueued(events.PurgeFetchEvents, events.PurgeWashEvents, events.PurgeDeleteEvents, events.PurgeSentMailEvents, events.PurgeFetchDoneEvents, events.PurgeNotifyEvents);
             Assert.Equal(new[] { "MWP_RBL_MAIL", "MWPFIRSTALERTMAIL", "MWP_REGEX_MAIL", "MWPWASHDONE", "MWPDELETEDONE", "MWPSENDDONE", "MWPEXCEPTION", "MWPMESSAGE" }, Names());
 
-            f.Events.Clear();
-            f.Events.Hold();
-            foreach (string k in Kinds) MWPevents.PushEventStack(k);
-            f.Events.PurgeRBLevents();
-            f.Events.PurgeFirstAlertEvents();
-            f.Events.PurgeDeleteDoneEvents();
-            f.Events.PurgeSendDoneEvents();
-            f.Events.PurgeExceptionEvents();
-            f.Events.Release();
-            f.Events.Drain();
+            PurgeQueued(events.PurgeRBLevents, events.PurgeFirstAlertEvents, events.PurgeDeleteDoneEvents, events.PurgeSendDoneEvents, events.PurgeExceptionEvents);
             Assert.Empty(f.Events.Now<MWPexceptionEventArgs>(e => true));
             Assert.Empty(f.Events.Now<MWPsendDoneEventArgs>(e => true));
             Assert.Single(f.Events.Now<MWPmessageEventArgs>(e => true));
 
-            f.Events.Clear();
-            f.Events.Hold();
-            foreach (string k in Kinds) MWPevents.PushEventStack(k);
-            f.Events.PurgeAllEvents();
-            f.Events.Release();
-            f.Events.Drain();
+            PurgeQueued(events.PurgeAllEvents);
             Assert.Empty(Names());
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
 using MWP_API;
 using Xunit;
 
@@ -96,7 +95,7 @@ namespace MWP_API.Tests
             api.InitExclutionListXml();
             api.AddMessageToExclutionXml("5");
             api.AddMessageToExclutionXml("6");
-            Assert.Equal(new[] { "5", "6" }, api.ExclutionListXml.SelectNodes("EXCLUDE/UID").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(new[] { "5", "6" }, Nodes.Texts(api.ExclutionListXml, "EXCLUDE/UID"));
             Assert.Equal(Ack, api.SendAppendExclutions());
             Assert.Equal(Ack, api.SendRemoveExclutions());
             Assert.DoesNotContain("UID", api.ClearExclutionListXml());

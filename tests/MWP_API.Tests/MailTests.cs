@@ -187,7 +187,7 @@ namespace MWP_API.Tests
             api.AddMessageToDeletetionList("other account", u2, eDeleteReason.eDelete);
             api.AddMessageToDeletetionList("Adel", u3, eDeleteReason.eNotDeleted);
             Assert.Equal(new[] { "ADEL", "OTHER_ACCOUNT" }, api.DeletetionList.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Name));
-            Assert.Equal(new[] { "0", "-1" }, api.DeletetionList.SelectNodes("DELETE/ADEL/UID/@Reason").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "0", "-1" }, Nodes.Texts(api.DeletetionList, "DELETE/ADEL/UID/@Reason"));
 
             f.Events.Clear();
             Assert.Equal(Ack, api.DeleteEmails("Del", "adel", eAccountType.ePOP3, "h", 110, "joe", "pw", eLoginType.ePOP3_Clear, eSSLmode.eNotSSL, eOptionBits.eNoOptions));
@@ -219,13 +219,14 @@ namespace MWP_API.Tests
         [Fact]
         public void AbortsAnswerAndKillThreadsResetsTheFetchCounter()
         {
-            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><UID>x</UID><AID>k</AID><NOTIFYID>19</NOTIFYID><ADDMSG></ADDMSG></MWPNOTIFY></EVENT>");
+            Action<string> notify = id => MWPevents.PushEventStack(EventTests.Ev("MWPNOTIFY", "UID", "x", "AID", "k", "NOTIFYID", id, "ADDMSG", ""));
+            notify("19");
             Assert.Equal(1, MWPapi.FetchThreadCount);
             Assert.Equal(Ack, api.AbortMailActionsKillThreads());
             Assert.Equal(0, MWPapi.FetchThreadCount);
-            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><UID>x</UID><AID>k</AID><NOTIFYID>21</NOTIFYID><ADDMSG></ADDMSG></MWPNOTIFY></EVENT>");
+            notify("21");
             Assert.Equal(1, MWPapi.WashThreadCount);
-            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><UID>x</UID><AID>k</AID><NOTIFYID>22</NOTIFYID><ADDMSG></ADDMSG></MWPNOTIFY></EVENT>");
+            notify("22");
             Assert.Equal(0, MWPapi.WashThreadCount);
             Assert.Equal(Ack, api.AbortMailActions());
             Assert.Equal(Ack, api.AbortFetchMailActions());

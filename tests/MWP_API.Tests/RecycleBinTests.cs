@@ -16,9 +16,12 @@ namespace MWP_API.Tests
         readonly MWPapi api;
         public RecycleBinTests(EngineFixture fixture) { f = fixture; api = fixture.Api; }
 
-        static string[] Uids(XmlDocument bin)
+        static string[] Uids(XmlDocument bin) { return Nodes.Texts(bin, "RECYCLEBIN/EMAIL/UID"); }
+
+        /// <summary>The uids that GetRecycleBin shows on one page.</summary>
+        public static string[] Shown(MWPapi api, eRecycleBinAction filter, string account)
         {
-            return bin.SelectNodes("RECYCLEBIN/EMAIL/UID").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+            return Uids(api.GetRecycleBin(0, 0, filter, account));
         }
 
         /// <summary>Four messages of one account, dated the 1st, 5th, 10th and 15th of March: deleted, spam, not spam, plain.</summary>
@@ -40,11 +43,11 @@ namespace MWP_API.Tests
             string[] u = FourKinds("rbshow");
             string other = MailTests.Cache(api, "rbother", MailTests.Mail("bob@x.com", "other"));
 
-            Assert.Equal(u, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbshow")));
-            Assert.Equal(new[] { u[0] }, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowDeleted, "rbshow")));
-            Assert.Equal(u.Skip(1), Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowNotDeleted, "rbshow")));
-            Assert.Equal(new[] { u[1] }, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowSpam, "rbshow")));
-            Assert.Equal(new[] { u[2] }, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowNotSpam, "RBSHOW")));
+            Assert.Equal(u, Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbshow"));
+            Assert.Equal(new[] { u[0] }, Shown(api, eRecycleBinAction.eRecycleBinShowDeleted, "rbshow"));
+            Assert.Equal(u.Skip(1), Shown(api, eRecycleBinAction.eRecycleBinShowNotDeleted, "rbshow"));
+            Assert.Equal(new[] { u[1] }, Shown(api, eRecycleBinAction.eRecycleBinShowSpam, "rbshow"));
+            Assert.Equal(new[] { u[2] }, Shown(api, eRecycleBinAction.eRecycleBinShowNotSpam, "RBSHOW"));
             Assert.Equal(new[] { u[2], u[3] }, Uids(api.GetRecycleBin(1, 2, eRecycleBinAction.eRecycleBinShowAll, "rbshow")));
 
             Assert.Equal(new[] { u[1], u[2] }, Uids(api.GetRecycleBin(new DateTime(2026, 3, 5), new DateTime(2026, 3, 10), 0, 0,
@@ -52,7 +55,7 @@ namespace MWP_API.Tests
             Assert.Equal(new[] { u[2] }, Uids(api.GetRecycleBin(new DateTime(2026, 3, 2), new DateTime(2026, 3, 12), 0, 0,
                 eRecycleBinAction.eRecycleBinShowNotSpam, "rbshow")));
 
-            string[] all = Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, ""));
+            string[] all = Shown(api, eRecycleBinAction.eRecycleBinShowAll, "");
             Assert.Contains(other, all);
             Assert.True(all.Length >= 5);
             XmlNode first = api.GetRecycleBin(0, 1, eRecycleBinAction.eRecycleBinShowAll, "rbshow").SelectSingleNode("RECYCLEBIN/EMAIL");
@@ -85,7 +88,7 @@ namespace MWP_API.Tests
         public void EachDeleteFilterEmptiesItsKind()
         {
             string[] u = FourKinds("rbempty");
-            Func<string[]> left = () => Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbempty"));
+            Func<string[]> left = () => Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbempty");
             f.Events.Clear();
 
             api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteDeleted, "rbempty");
@@ -101,10 +104,10 @@ namespace MWP_API.Tests
             string[] a = FourKinds("rbone");
             string b = MailTests.Cache(api, "rbtwo", MailTests.Mail("c@x.com", "two"));
             api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteAll, "rbone");
-            Assert.Empty(Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbone")));
-            Assert.Equal(new[] { b }, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbtwo")));
+            Assert.Empty(Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbone"));
+            Assert.Equal(new[] { b }, Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbtwo"));
             api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteAll, "");
-            Assert.Empty(Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "")));
+            Assert.Empty(Shown(api, eRecycleBinAction.eRecycleBinShowAll, ""));
         }
 
         [Fact]
@@ -112,7 +115,7 @@ namespace MWP_API.Tests
         {
             string[] u = FourKinds("rbrem");
             string keep = MailTests.Cache(api, "rbkeep", MailTests.Mail("k@x.com", "keep me"));
-            Func<string[]> left = () => Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbrem"));
+            Func<string[]> left = () => Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbrem");
 
             string file = Path.Combine(f.DataPath, "exported mail.eml");
             Assert.Equal(Ack, api.ExportRecycleBinItem("rbrem", u[3], file));
@@ -135,7 +138,7 @@ namespace MWP_API.Tests
 
             FourKinds("rbrem");
             Assert.Equal(Ack, api.DoRemoveCacheAccountsOtherThanThese(new List<string> { "RBKEEP", "nobody" }));
-            Assert.Equal(new[] { keep }, Uids(api.GetRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "")));
+            Assert.Equal(new[] { keep }, Shown(api, eRecycleBinAction.eRecycleBinShowAll, ""));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Xml;
 using MWP_API;
 using Xunit;
@@ -13,11 +12,6 @@ namespace MWP_API.Tests
         public SettingsTests(EngineFixture f) { api = f.Api; }
 
         static XmlDocument Doc(string xml) { XmlDocument d = new XmlDocument(); d.LoadXml(xml); return d; }
-
-        static string[] Texts(XmlDocument d, string path)
-        {
-            return d.SelectNodes(path).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
-        }
 
         [Fact]
         public void SettingsSetShowInGetAndGoBackThroughSet()
@@ -39,15 +33,15 @@ namespace MWP_API.Tests
         {
             Assert.Equal(Ack, api.SetBayesianKnobsXml(Doc("<BayesKnobs><A>0.9</A><B></B><C>15</C></BayesKnobs>")));
             XmlDocument bayes = api.GetBayesianKnobsXml();
-            Assert.Equal(new[] { "0.9", "15" }, Texts(bayes, "BayesKnobs/VALUE"));
+            Assert.Equal(new[] { "0.9", "15" }, Nodes.Texts(bayes, "BayesKnobs/VALUE"));
             Assert.Equal(Ack, api.SetBayesianKnobsXml(bayes));
-            Assert.Equal(new[] { "0.9", "15" }, Texts(api.GetBayesianKnobsXml(), "BayesKnobs/VALUE"));
+            Assert.Equal(new[] { "0.9", "15" }, Nodes.Texts(api.GetBayesianKnobsXml(), "BayesKnobs/VALUE"));
 
             Assert.Equal(Ack, api.SetThreadingKnobsXml(Doc("<ThreadKnobs><Fetch>4</Fetch><Wash>2</Wash></ThreadKnobs>")));
             XmlDocument thread = api.GetThreadingKnobsXml();
-            Assert.Equal(new[] { "4", "2" }, Texts(thread, "ThreadKnobs/VALUE"));
+            Assert.Equal(new[] { "4", "2" }, Nodes.Texts(thread, "ThreadKnobs/VALUE"));
             api.SetThreadingKnobsXml(thread);
-            Assert.Equal(new[] { "4", "2" }, Texts(api.GetThreadingKnobsXml(), "ThreadKnobs/VALUE"));
+            Assert.Equal(new[] { "4", "2" }, Nodes.Texts(api.GetThreadingKnobsXml(), "ThreadKnobs/VALUE"));
         }
 
         [Fact]
@@ -60,9 +54,9 @@ namespace MWP_API.Tests
             XmlDocument rbl = api.GetRBLknobsXml();
             Assert.Equal("9", rbl.SelectSingleNode("RBLknobs/RBLmaxScore").InnerText);
             Assert.Equal("^10\\.", rbl.SelectSingleNode("RBLknobs/RBL_IPfilterRegEx").InnerText);
-            Assert.Equal(new[] { "bl.one", "bl.two" }, Texts(rbl, "RBLknobs/RBLservices/Service"));
+            Assert.Equal(new[] { "bl.one", "bl.two" }, Nodes.Texts(rbl, "RBLknobs/RBLservices/Service"));
             Assert.Equal(Ack, api.SetRBLknobsXml(rbl));
-            Assert.Equal(new[] { "bl.one", "bl.two" }, Texts(api.GetRBLknobsXml(), "RBLknobs/RBLservices/Service"));
+            Assert.Equal(new[] { "bl.one", "bl.two" }, Nodes.Texts(api.GetRBLknobsXml(), "RBLknobs/RBLservices/Service"));
         }
 
         [Fact]
@@ -73,7 +67,7 @@ namespace MWP_API.Tests
                 "<FAservices><Service>fa.one</Service></FAservices></FAknobs>")));
             XmlDocument fa = api.GetFirstAlertKnobsXml();
             Assert.Equal("5", fa.SelectSingleNode("FAknobs/FAmaxCacheDays").InnerText);
-            Assert.Equal(new[] { "fa.one" }, Texts(fa, "FAknobs/FAservices/Service"));
+            Assert.Equal(new[] { "fa.one" }, Nodes.Texts(fa, "FAknobs/FAservices/Service"));
             Assert.Equal(Ack, api.SetFirstAlertKnobsXml(fa));
             Assert.Equal("8", api.GetFirstAlertKnobsXml().SelectSingleNode("FAknobs/FAmaxScore").InnerText);
         }
@@ -86,9 +80,9 @@ namespace MWP_API.Tests
                 "</BlockedTypes></EncodingKnobs>")));
             XmlDocument enc = api.GetBlockedEncodingKnobsXml();
             Assert.Equal("0", enc.SelectSingleNode("EncodingKnobs/FilterHeader").InnerText);
-            Assert.Equal(new[] { "koi8-r", "big5" }, Texts(enc, "EncodingKnobs/BlockedTypes/BlockedType"));
+            Assert.Equal(new[] { "koi8-r", "big5" }, Nodes.Texts(enc, "EncodingKnobs/BlockedTypes/BlockedType"));
             Assert.Equal(Ack, api.SetBlockedEncodingKnobsXml(enc));
-            Assert.Equal(new[] { "koi8-r", "big5" }, Texts(api.GetBlockedEncodingKnobsXml(), "EncodingKnobs/BlockedTypes/BlockedType"));
+            Assert.Equal(new[] { "koi8-r", "big5" }, Nodes.Texts(api.GetBlockedEncodingKnobsXml(), "EncodingKnobs/BlockedTypes/BlockedType"));
         }
     }
 
