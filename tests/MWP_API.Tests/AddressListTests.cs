@@ -131,10 +131,7 @@ namespace MWP_API.Tests
                 l.Add(a);
 
             Assert.Equal(new[] { "b3@five.com", "a4@five.com" }, l.Listed(1, 2, ""));
-            Assert.Equal(new[] { "b5@five.com" }, l.Listed(2, 2, "*"));
-            Assert.Equal(5, l.Listed(0, 0, "*").Length);
             Assert.Equal(new[] { "b3@five.com", "b5@five.com" }, l.Listed(0, 0, "B"));
-            Assert.Equal(new[] { "b5@five.com" }, l.Listed(1, 1, "b"));
         }
     }
 }

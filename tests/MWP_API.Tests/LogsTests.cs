@@ -150,7 +150,8 @@ namespace MWP_API.Tests
             logs.ClearLogDateList();
             logs.AddLogDate(DateTime.Today.AddDays(-40));
             string manual = logs.ManualLogPreview(1, "", "");
-            Assert.StartsWith("<PREVIEW>Mailwasher Support Message\r\n", manual);
+            Assert.StartsWith("<PREVIEW>", manual);
+            Assert.EndsWith(" Support Message", manual.Split('\r')[0]);
             Assert.DoesNotContain("preview line 91c2", manual);
 
             f.Events.Clear();

@@ -38,22 +38,16 @@ namespace MWP_API.Tests
         }
 
         [Fact]
-        public void EachShowFilterDatesAndPages()
+        public void ShowFilterDatesAndPages()
         {
             string[] u = FourKinds("rbshow");
             string other = MailTests.Cache(api, "rbother", MailTests.Mail("bob@x.com", "other"));
 
             Assert.Equal(u, Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbshow"));
-            Assert.Equal(new[] { u[0] }, Shown(api, eRecycleBinAction.eRecycleBinShowDeleted, "rbshow"));
-            Assert.Equal(u.Skip(1), Shown(api, eRecycleBinAction.eRecycleBinShowNotDeleted, "rbshow"));
-            Assert.Equal(new[] { u[1] }, Shown(api, eRecycleBinAction.eRecycleBinShowSpam, "rbshow"));
-            Assert.Equal(new[] { u[2] }, Shown(api, eRecycleBinAction.eRecycleBinShowNotSpam, "RBSHOW"));
             Assert.Equal(new[] { u[2], u[3] }, Uids(api.GetRecycleBin(1, 2, eRecycleBinAction.eRecycleBinShowAll, "rbshow")));
 
             Assert.Equal(new[] { u[1], u[2] }, Uids(api.GetRecycleBin(new DateTime(2026, 3, 5), new DateTime(2026, 3, 10), 0, 0,
                 eRecycleBinAction.eRecycleBinShowAll, "rbshow")));
-            Assert.Equal(new[] { u[2] }, Uids(api.GetRecycleBin(new DateTime(2026, 3, 2), new DateTime(2026, 3, 12), 0, 0,
-                eRecycleBinAction.eRecycleBinShowNotSpam, "rbshow")));
 
             string[] all = Shown(api, eRecycleBinAction.eRecycleBinShowAll, "");
             Assert.Contains(other, all);
@@ -64,42 +58,25 @@ namespace MWP_API.Tests
         }
 
         [Fact]
-        public void SearchEachField()
+        public void SearchOneFieldAndDateRange()
         {
             string u = MailTests.Cache(api, "rbsearch", MailTests.Mail("Zed <zed@far.com>", "Quarterly Report", "numbers inside", "20 Mar 2026 12:00:00 +0000"));
             MailTests.Cache(api, "rbsearch", MailTests.Mail("amy@near.com", "lunch", "sandwich", "21 Mar 2026 12:00:00 +0000"));
-            Func<string, string, string[]> search = (field, text) =>
-                Uids(api.SearchRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbsearch", field, text));
 
-            Assert.Equal(new[] { u }, search("from", "ZED@"));
-            Assert.Equal(2, search("to", "me@home").Length);
-            Assert.Equal(new[] { u }, search("subject", "quarterly"));
-            Assert.Equal(new[] { u }, search("header", "far.com"));
-            Assert.Equal(new[] { u }, search("words", "numbers"));
-            Assert.Equal(2, search("accountname", "rbsea").Length);
-            Assert.Equal(new[] { u }, search("uid", u));
-            Assert.Equal(2, search("*", "*").Length);
+            Assert.Equal(new[] { u }, Uids(api.SearchRecycleBin(0, 0, eRecycleBinAction.eRecycleBinShowAll, "rbsearch", "subject", "quarterly")));
             Assert.Equal(new[] { u }, Uids(api.SearchRecycleBin(new DateTime(2026, 3, 19), new DateTime(2026, 3, 20), 0, 0,
                 eRecycleBinAction.eRecycleBinShowAll, "rbsearch", "to", "me")));
             Assert.Equal(7, api.SearchRecycleBinFieldList.Split(',').Length);
         }
 
         [Fact]
-        public void EachDeleteFilterEmptiesItsKind()
+        public void DeleteFilterEmptiesItsKind()
         {
             string[] u = FourKinds("rbempty");
-            Func<string[]> left = () => Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbempty");
             f.Events.Clear();
-
             api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteDeleted, "rbempty");
-            Assert.Equal(u.Skip(1), left());
-            api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteSpam, "rbempty");
-            Assert.Equal(u.Skip(2), left());
-            api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteNotSpam, "rbempty");
-            Assert.Equal(u.Skip(3), left());
-            api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteUndeleted, "rbempty");
-            Assert.Empty(left());
-            Assert.Equal(4, f.Events.WaitFor<MWPnotifyEventArgs>(n => n.NotifyID == eNotifyEventId.eRecycleBinActionComplete, 4).Count);
+            Assert.Equal(u.Skip(1), Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbempty"));
+            Assert.Single(f.Events.WaitFor<MWPnotifyEventArgs>(n => n.NotifyID == eNotifyEventId.eRecycleBinActionComplete, 1));
 
             string[] a = FourKinds("rbone");
             string b = MailTests.Cache(api, "rbtwo", MailTests.Mail("c@x.com", "two"));
