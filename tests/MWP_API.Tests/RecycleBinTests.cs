@@ -78,7 +78,7 @@ namespace MWP_API.Tests
             Assert.Equal(u.Skip(1), Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbempty"));
             Assert.Single(f.Events.WaitFor<MWPnotifyEventArgs>(n => n.NotifyID == eNotifyEventId.eRecycleBinActionComplete, 1));
 
-            string[] a = FourKinds("rbone");
+            FourKinds("rbone");
             string b = MailTests.Cache(api, "rbtwo", MailTests.Mail("c@x.com", "two"));
             api.EmptyRecycleBin(eRecycleBinAction.eRecycleBinDeleteAll, "rbone");
             Assert.Empty(Shown(api, eRecycleBinAction.eRecycleBinShowAll, "rbone"));
