@@ -166,7 +166,10 @@ namespace MWP_API
                     System.Threading.Thread.Sleep(1);
 
                 RetValStr = "";
-                int DataCount = m_Sock.Receive(rcvmsg, 0, 6, System.Net.Sockets.SocketFlags.None);
+                // The header may come in more than one read: gather all six bytes.
+                int DataCount = 0, got = 1;
+                while (DataCount < 6 && got > 0)
+                    DataCount += (got = m_Sock.Receive(rcvmsg, DataCount, 6 - DataCount, System.Net.Sockets.SocketFlags.None));
 				RetValStr = Encoding.ASCII.GetString(rcvmsg, 0, 6);
 
                 // The header is 6 ASCII hex digits giving the body length. For example "000400"
@@ -258,16 +261,14 @@ namespace MWP_API
 			}
             finally
 			{
-				// clinup the mess, and release the mutex
-				m_CmndMutex.ReleaseMutex();
-				
-				// Shutdown runs after the mutex is released. The socket is not closed here, only
-				// shut down.
+				// clinup the mess: shut down and close this call's socket, then release the mutex
 				try
 				{
 					m_Sock.Shutdown(SocketShutdown.Both);
 				}
 				catch{}
+				if (m_Sock != null) m_Sock.Close();
+				m_CmndMutex.ReleaseMutex();
 			}
         }
 
@@ -362,7 +363,10 @@ namespace MWP_API
                     System.Threading.Thread.Sleep(1);
 
                 RetValStr = "";
-                int DataCount = m_Sock2.Receive(rcvmsg, 0, 6, System.Net.Sockets.SocketFlags.None);
+                // The header may come in more than one read: gather all six bytes.
+                int DataCount = 0, got = 1;
+                while (DataCount < 6 && got > 0)
+                    DataCount += (got = m_Sock2.Receive(rcvmsg, DataCount, 6 - DataCount, System.Net.Sockets.SocketFlags.None));
 				RetValStr = Encoding.ASCII.GetString(rcvmsg, 0, 6);
 
                 // A 6-digit hex length header. Invalid text throws and ends up in the catch block.
@@ -446,16 +450,15 @@ namespace MWP_API
 			}
             finally
 			{
-				// clinup the mess, and release the mutex
-				m_CmndMutex2.ReleaseMutex();
-
+				// clinup the mess: shut down and close this call's socket, then release the mutex
 				try
 				{
-					// The socket is shut down after the mutex is released, and any failure is
-					// ignored.
+					// Any failure to shut down is ignored.
 					m_Sock2.Shutdown(SocketShutdown.Both);
 				}
 				catch{}
+				if (m_Sock2 != null) m_Sock2.Close();
+				m_CmndMutex2.ReleaseMutex();
 			}
         }   
     }

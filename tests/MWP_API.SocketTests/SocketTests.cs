@@ -46,6 +46,21 @@ namespace MWP_API.SocketTests
             Assert.Equal("pop.x.com:110", f.Events.WaitFor<MWPnotifyEventArgs>(n => n.AccountID == "udpacct").First().Message);
             Assert.NotEmpty(f.Events.WaitFor<bool>(b => true));
 
+            // Each call closes its own socket, also when two threads share one MWPcmndSock.
+            int open = Directory.GetFiles("/proc/self/fd").Length;
+            string[] got = new string[40];
+            Action<int> calls = from =>
+            {
+                for (int i = from; i < from + 20; i++)
+                    got[i] = i % 2 == 0 ? f.CmndSock.SendCmnd("MWPCMND VERSION ") : f.CmndSock.SendCmnd2("MWPCMND VERSION ", 5000);
+            };
+            Thread other = new Thread(() => calls(20));
+            other.Start();
+            calls(0);
+            other.Join();
+            Assert.All(got, r => Assert.Contains("<APPVER>", r));
+            Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open + 2);
+
             Assert.Equal(Ack, f.CmndSock.SendCmnd("MWPCMND QUIT "));
             string after = "";
             for (int i = 0; i < 100 && !after.StartsWith("<EXCEPTION>"); i++, Thread.Sleep(100))
