@@ -567,9 +567,10 @@ namespace MWP_API
                 app = new MWPapp(this, m_CmndSock, m_EventSock);
 
                 // Takes the folder of this assembly with a trailing backslash. For example,
-                // "C:\A\B\api.dll" gives "C:\A\B\".
+                // "C:\A\B\api.dll" gives "C:\A\B\". It is built afresh on every start.
                 string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 String[] array = path.Split('\\');
+                m_ExePath = "";
                 for (int i = 0; i < array.Length-1; i++)
                     m_ExePath += array[i]+"\\";
                 
@@ -711,9 +712,8 @@ namespace MWP_API
             }
             catch (Exception ex)
             {
-                // If the exception message contains '<' or '&', this second LoadXml can itself
-                // throw.
-                doc.LoadXml("<EXCEPTION>" + ex.Message + "</EXCEPTION>");
+                // The message is encoded, so markup in it cannot make this second LoadXml throw.
+                doc.LoadXml("<EXCEPTION>" + Util.FastXmlEncode(ex.Message) + "</EXCEPTION>");
             }
 
             return doc;
@@ -785,28 +785,33 @@ namespace MWP_API
             // The fetch mutex serialises queueing against the other fetch and abort calls. The
             // same thread can enter it again because Mutex is re-entrant.
             m_FetchMutex.WaitOne();
+            try
+            {
+                // An empty document has no IMAP node, so POP3 sends a parameter count of 0.
+                XmlDocument doc = new XmlDocument();
 
-            // An empty document has no IMAP node, so POP3 sends a parameter count of 0.
-            XmlDocument doc = new XmlDocument();
-
-            string ret = QueFetchAccount(AccountNameText,
-                                             AccountNameHash,
-                                             eAccountType.ePOP3,
-                                             host,
-                                             port,
-                                             user,
-                                             password,
-                                             LoginType,
-                                             SSLmode,
-                                             MaxEmails,
-                                             NumLines,
-                                             NewMailOnly,
-                                             false,//NO IMAP4 Idle
-                                             OptionBits,
-                                             doc
-                                             );
-            m_FetchMutex.ReleaseMutex();
-            return ret;
+                string ret = QueFetchAccount(AccountNameText,
+                                                 AccountNameHash,
+                                                 eAccountType.ePOP3,
+                                                 host,
+                                                 port,
+                                                 user,
+                                                 password,
+                                                 LoginType,
+                                                 SSLmode,
+                                                 MaxEmails,
+                                                 NumLines,
+                                                 NewMailOnly,
+                                                 false,//NO IMAP4 Idle
+                                                 OptionBits,
+                                                 doc
+                                                 );
+                return ret;
+            }
+            finally
+            {
+                m_FetchMutex.ReleaseMutex();
+            }
         }
 
         public string QueIMAPaccountFetch
@@ -830,24 +835,30 @@ namespace MWP_API
             // The caller's AddXml supplies the IMAP folder parameters. GetIMAPxml gives a starting
             // template.
             m_FetchMutex.WaitOne();
-            string ret = QueFetchAccount(AccountNameText,
-                                             AccountNameHash,
-                                             eAccountType.eIMAP4,
-                                             host,
-                                             port,
-                                             user,
-                                             password,
-                                             LoginType,
-                                             SSLmode,
-                                             MaxEmails,
-                                             NumLines,
-                                             NewMailOnly,
-                                             UseIdleMode,
-                                             OptionBits,
-                                             AddXml
-                                             );
-            m_FetchMutex.ReleaseMutex();
-            return ret;
+            try
+            {
+                string ret = QueFetchAccount(AccountNameText,
+                                                 AccountNameHash,
+                                                 eAccountType.eIMAP4,
+                                                 host,
+                                                 port,
+                                                 user,
+                                                 password,
+                                                 LoginType,
+                                                 SSLmode,
+                                                 MaxEmails,
+                                                 NumLines,
+                                                 NewMailOnly,
+                                                 UseIdleMode,
+                                                 OptionBits,
+                                                 AddXml
+                                                 );
+                return ret;
+            }
+            finally
+            {
+                m_FetchMutex.ReleaseMutex();
+            }
         }
         #endregion
 
@@ -977,25 +988,31 @@ namespace MWP_API
         {
             // Serialised with queueing on the same static fetch mutex.
             m_FetchMutex.WaitOne();
-            XmlDocument doc = new XmlDocument();
-            string ret= DoFetchMessage(
-                                        uid,
-                                        AccountNameText,
-                                        AccountNameHash,
-                                        eAccountType.ePOP3,
-                                        host,
-                                        port,
-                                        user,
-                                        password,
-                                        LoginType,
-                                        SSLmode,
-                                        NumLines,
-                                        AutoWash,
-                                        OptionBits,
-                                        doc
-                                       );
-            m_FetchMutex.ReleaseMutex();
-            return ret;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                string ret= DoFetchMessage(
+                                            uid,
+                                            AccountNameText,
+                                            AccountNameHash,
+                                            eAccountType.ePOP3,
+                                            host,
+                                            port,
+                                            user,
+                                            password,
+                                            LoginType,
+                                            SSLmode,
+                                            NumLines,
+                                            AutoWash,
+                                            OptionBits,
+                                            doc
+                                           );
+                return ret;
+            }
+            finally
+            {
+                m_FetchMutex.ReleaseMutex();
+            }
         }
 
         public string DoIMAPfetchMessage
@@ -1016,25 +1033,30 @@ namespace MWP_API
          )
         {
             m_FetchMutex.WaitOne();
-            string ret = DoFetchMessage(
-                                      uid,
-                                      AccountNameText,
-                                      AccountNameHash,
-                                      eAccountType.eIMAP4,
-                                      host,
-                                      port,
-                                      user,
-                                      password,
-                                      LoginType,
-                                      SSLmode,
-                                       NumLines,
-                                      AutoWash,
-                                      OptionBits,
-                                      AddXml
-                 );
-
-            m_FetchMutex.ReleaseMutex();
-            return ret;
+            try
+            {
+                string ret = DoFetchMessage(
+                                          uid,
+                                          AccountNameText,
+                                          AccountNameHash,
+                                          eAccountType.eIMAP4,
+                                          host,
+                                          port,
+                                          user,
+                                          password,
+                                          LoginType,
+                                          SSLmode,
+                                           NumLines,
+                                          AutoWash,
+                                          OptionBits,
+                                          AddXml
+                     );
+                return ret;
+            }
+            finally
+            {
+                m_FetchMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -2731,11 +2753,13 @@ namespace MWP_API
             string s = "";
             // Each non-comment child becomes a "name value" pair with spaces as '#'.
             XmlNodeList nodes = doc.SelectSingleNode("SETTINGS").ChildNodes;
+            int count = 0;
 
             foreach (XmlNode node in nodes)
             {
                 if (node.NodeType != XmlNodeType.Comment)
                 {
+                    count++;
                     string n = node.Name;
                     s += n.Replace(' ', '#') + " ";
                     n = node.InnerXml;
@@ -2743,8 +2767,8 @@ namespace MWP_API
 
                 }//eif
             }//efor
-            // The count is the number of child nodes, taken before comments are skipped.
-            Cmnd += nodes.Count.ToString() + " ";
+            // The count is the number of pairs sent, comments left out.
+            Cmnd += count.ToString() + " ";
             Cmnd += s;            
             return m_CmndSock.SendCmnd(Cmnd,10000);
         }//EOM
@@ -3613,10 +3637,9 @@ namespace MWP_API
             m_AssignCorpusItemsMutex.WaitOne();
             string Cmnd = "FILTER ";
             Cmnd += "GROUPASSIGN ";
-            // The node list is taken under the lock, but it is read after release. Concurrent
-            // edits can change what gets sent.
+            // The node list is taken and read under the lock, so concurrent edits wait until
+            // the command is built.
             XmlNodeList nodes = m_AssignCorpusItemsXml.SelectNodes("ASSIGNLIST/ASSIGNMENT");
-            m_AssignCorpusItemsMutex.ReleaseMutex();
 
             StringBuilder sb = new StringBuilder(Cmnd);
             foreach (XmlNode node in nodes)
@@ -3627,6 +3650,7 @@ namespace MWP_API
                 sb.Append(node.SelectSingleNode("UID").InnerText + " ");
                 sb.Append(node.SelectSingleNode("CORPUS").InnerText + " ");
             }
+            m_AssignCorpusItemsMutex.ReleaseMutex();
             return m_CmndSock.SendCmnd(sb.ToString(), 10000);
         }
         #endregion // ASSIGN TO CORPUS LIST

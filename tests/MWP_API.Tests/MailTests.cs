@@ -88,6 +88,11 @@ namespace MWP_API.Tests
                 f.Events.Now<MWPnotifyEventArgs>(n => n.AccountID == "apop").Select(n => n.NotifyID).ToArray());
             Assert.Equal(0, MWPapi.FetchThreadCount);
             Assert.Equal(0, MWPapi.WashThreadCount);
+
+            // A queue call that throws leaves the fetch mutex free for other threads.
+            Assert.Throws<NullReferenceException>(() => api.QuePOP3accountFetch("Text apop", "apop", "pop.home.com", 110, null, "secret",
+                eLoginType.ePOP3_Clear, eSSLmode.eNotSSL, 0, 50, false, eOptionBits.eNoOptions));
+            Assert.True(System.Threading.Tasks.Task.Run(() => api.AbortFetchMailActions()).Wait(5000));
         }
 
         [Fact]
