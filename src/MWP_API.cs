@@ -203,6 +203,8 @@ namespace MWP_API
                 catch (Exception ex)
                 {
                     Phase = 10;
+                    idxStart = -1;
+                    idxEnd = -1;
 
                     if (Sender != null) Sender.Close();
                     if (Listener != null) Listener.Close();
@@ -236,6 +238,9 @@ namespace MWP_API
         public void Shutdown()
         {
             m_EventsStop = true;
+            // Closing the listener ends a Receive that waits for a datagram, so the thread sees
+            // the stop.
+            if (Listener != null) Listener.Close();
         }
     }
 
@@ -487,7 +492,7 @@ namespace MWP_API
             }
 
             // bail out on initiation failure
-            if (cnt <= 0)
+            if (CmndRsp == "")
             {
                 API_Logger("LaunchServer", eLogLevel.error, "MWPapp failed to respond to POLLREADY command request for 20 seconds ");
                 MWPevents.SendMWPexception("LaunchServer", "", "MWPapp failed to respond to POLLREADY command request for 20 seconds ", "");
@@ -730,8 +735,9 @@ namespace MWP_API
             RegExFilter rx = new RegExFilter();
 
             m_ChangeMutex.WaitOne();
-
-            string FilterListXml = m_mwapi.GetRegExList();
+            try
+            {
+                string FilterListXml = m_mwapi.GetRegExList();
 
                 XMLnodes.LoadXml(FilterListXml);
 
@@ -742,8 +748,11 @@ namespace MWP_API
 
                foreach (XmlNode node in nodes)
                    m_RegExList.Add(new RegExFilter(node));
-
-            m_ChangeMutex.ReleaseMutex();
+            }
+            finally
+            {
+                m_ChangeMutex.ReleaseMutex();
+            }
 
             return m_RegExList;
         }
@@ -866,16 +875,20 @@ namespace MWP_API
             XmlDocument XMLnodes = new XmlDocument();
 
             m_ChangeMutex.WaitOne();
+            try
+            {
+                string FilterXml = m_mwapi.GetRegEx(FilterName);
 
-            string FilterXml = m_mwapi.GetRegEx(FilterName);
+                XMLnodes.LoadXml(FilterXml);
 
-            XMLnodes.LoadXml(FilterXml);
+                RegExFilter rx = new RegExFilter(XMLnodes.DocumentElement);
 
-            RegExFilter rx = new RegExFilter(XMLnodes.DocumentElement);
-
-            m_ChangeMutex.ReleaseMutex();
-
-            return rx;
+                return rx;
+            }
+            finally
+            {
+                m_ChangeMutex.ReleaseMutex();
+            }
         }
 
         public string GetFixedFilterFields()

@@ -24,10 +24,10 @@ namespace MWP_API.SocketTests
         public override void OnException(object sender, MWPexceptionEventArgs e) { Keep(e); }
         public override void OnEvent(object sender, XmlDocument doc) { Keep(doc.Clone()); }
 
-        /// <summary>The callbacks of type T that match, once one has come (or 10 s passed).</summary>
-        public List<T> WaitFor<T>(Func<T, bool> match)
+        /// <summary>The callbacks of type T that match, once one has come (or ms passed).</summary>
+        public List<T> WaitFor<T>(Func<T, bool> match, int ms = 10000)
         {
-            DateTime end = DateTime.Now.AddSeconds(10);
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
             while (true)
             {
                 List<T> found = new List<T>();
@@ -53,7 +53,7 @@ namespace MWP_API.SocketTests
         public readonly MWPapi Api;
         public readonly Recorder Events = new Recorder();
         public readonly MWPcmndSock CmndSock;
-        public readonly MWPeventSock EventSock;
+        public MWPeventSock EventSock;
         public readonly MWPapp App;
         public readonly int Launch;
 

@@ -105,18 +105,50 @@ namespace MWP_API.SocketTests
             Assert.StartsWith("<XML>Response timeout sending SHORT", new MWPcmndSock(f.Api, "127.0.0.1", FakeServer("000010", "abc"), 0).SendCmnd("SHORT", 300));
         }
 
+        static byte[] Framed(string xml)
+        {
+            byte[] body = Encoding.GetEncoding(1252).GetBytes(xml);
+            return new byte[] { 2 }.Concat(Encoding.ASCII.GetBytes(body.Length.ToString("X6"))).Concat(body).Concat(new byte[] { 3 }).ToArray();
+        }
+
+        void Send(byte[] packet)
+        {
+            using (UdpClient u = new UdpClient())
+                u.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, f.EventPort));
+        }
+
+        /// <summary>Sends an event again and again until it is handed on: the event thread may be setting up its sockets anew.</summary>
+        bool HandedOn(string name)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                Send(Framed("<EVENT><NAME>" + name + "</NAME></EVENT>"));
+                if (f.Events.WaitFor<XmlDocument>(d => d.SelectSingleNode("EVENT/NAME").InnerText == name, 200).Count > 0) return true;
+            }
+            return false;
+        }
+
         [Fact]
         public void EventDatagramsAreFramedBySTXAndETX()
         {
-            string xml = "<EVENT><NAME>FRAMED</NAME><TEXT>inside</TEXT></EVENT>";
-            byte[] body = Encoding.GetEncoding(1252).GetBytes(xml);
-            byte[] packet = Encoding.ASCII.GetBytes("noise").Concat(new byte[] { 2 }).Concat(Encoding.ASCII.GetBytes(body.Length.ToString("X6")))
-                .Concat(body).Concat(new byte[] { 3 }).ToArray();
-            using (UdpClient u = new UdpClient())
-                u.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, f.EventPort));
+            Send(Encoding.ASCII.GetBytes("noise").Concat(Framed("<EVENT><NAME>FRAMED</NAME><TEXT>inside</TEXT></EVENT>")).ToArray());
             XmlDocument got = f.Events.WaitFor<XmlDocument>(d => d.SelectSingleNode("EVENT/NAME").InnerText == "FRAMED").Single();
             Assert.Equal("inside", got.SelectSingleNode("EVENT/TEXT").InnerText);
             Assert.NotNull(got.SelectSingleNode("EVENT/ORDINAL"));
+
+            // A datagram that fails to parse leaves no stale frame behind for the next ones.
+            Send(Framed("<EVENT><NAME>BROKEN</EVENT>"));
+            Assert.True(HandedOn("AFTER_BROKEN"));
+
+            // Shutdown alone closes the event port: no datagram is needed to end the wait, and none
+            // is taken after it. The stopped thread ends after its one-second pause, and a new
+            // MWPeventSock listens again.
+            f.EventSock.Shutdown();
+            Send(Framed("<EVENT><NAME>AFTER_SHUTDOWN</NAME></EVENT>"));
+            Assert.Empty(f.Events.WaitFor<XmlDocument>(d => d.SelectSingleNode("EVENT/NAME").InnerText == "AFTER_SHUTDOWN", 500));
+            Thread.Sleep(1000);
+            f.EventSock = new MWPeventSock(f.Api, "127.0.0.1", f.EventPort, f.ShellPort, f.CmndSock);
+            Assert.True(HandedOn("AFTER_RESTART"));
         }
 
         [Fact]
