@@ -307,9 +307,10 @@ namespace MWP_API
             m_EventThread.Priority = System.Threading.ThreadPriority.Normal;
             m_EventThread.Start();
 
-            // The capacity is set after the worker has started and without the mutex. A push that
-            // happens first can race with this resize.
-            m_EventStack.Capacity = 10000;
+            // The capacity is set under the queue's mutex, and never below what the queue holds.
+            m_EventMutex.WaitOne();
+            m_EventStack.Capacity = Math.Max(m_EventStack.Capacity, 10000);
+            m_EventMutex.ReleaseMutex();
 
             // The value is UTC now plus 60 minutes.
             m_PersitsSet = DateTime.UtcNow.AddMinutes(60.0);
@@ -737,10 +738,8 @@ namespace MWP_API
                         
                         SendMWPexception(exp.Source, exp.StackTrace, exp.Message, sxml);
                         
-                        // The rethrow escapes the while loop into the outer empty catch, so one
-                        // failed event ends this worker thread for good. The failure is logged and
-                        // reported first.
-                        throw new Exception(exp.Message);
+                        // The failed event is dropped after it is logged and reported; the loop
+                        // goes on with the next one.
                     }
                 }  // while 
             }
@@ -1502,10 +1501,10 @@ namespace MWP_API
                     "<DT>" + DateTime.Now.ToUniversalTime().ToString() + "</DT>" +
                     "<MWPMESSAGE>" +
                     "<UID>" + messageID + "</UID>" +
-                    "<SOURCE>" + Source + "</SOURCE>" +
-                    "<MESSAGE>" + Message + "</MESSAGE>" +
-                    "<AID>" + AID + "</AID>" +
-                    "<ADDTXT>" + AddTxt + "</ADDTXT>" +
+                    "<SOURCE>" + Util.FastXmlEncode(Source) + "</SOURCE>" +
+                    "<MESSAGE>" + Util.FastXmlEncode(Message) + "</MESSAGE>" +
+                    "<AID>" + Util.FastXmlEncode(AID) + "</AID>" +
+                    "<ADDTXT>" + Util.FastXmlEncode(AddTxt) + "</ADDTXT>" +
                     "</MWPMESSAGE>" +
                     "</EVENT>";
 
@@ -1537,9 +1536,9 @@ namespace MWP_API
                     "<DT>" + DateTime.Now.ToUniversalTime().ToString() + "</DT>" +
                      "<MWPNOTIFY>" +
                      "<UID>" + notifyID + "</UID>" +
-                     "<AID>" + AID + "</AID>" +
+                     "<AID>" + Util.FastXmlEncode(AID) + "</AID>" +
                     "<NOTIFYID>" + notifyEventId + "</NOTIFYID>" +
-                     "<ADDMSG>" + Message + "</ADDMSG>" +
+                     "<ADDMSG>" + Util.FastXmlEncode(Message) + "</ADDMSG>" +
                      "</MWPNOTIFY>" +
                      "</EVENT>";
 

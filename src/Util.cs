@@ -12,10 +12,10 @@ namespace MWP_API
 
       string s = xml;
 
-      s = s.Replace("&amp;", "&");
       s = s.Replace("&lt;", "<");
       s = s.Replace("&gt;", ">");
       s = s.Replace("&quot;", "\"");
+      s = s.Replace("&amp;", "&");
 
       return s;
     }
@@ -25,6 +25,7 @@ namespace MWP_API
 
       string s = xml;
 
+      s = s.Replace("&", "&amp;");
       s = s.Replace("<", "&lt;");
       s = s.Replace(">", "&gt;");
       s = s.Replace("\"", "&quot;");
@@ -59,6 +60,7 @@ namespace MWP_API
       // This blocks the caller until the program exits, so on the UI thread the form stops
       // responding meanwhile.
       if (WaitForExit) proc.WaitForExit();
+      proc.Dispose();
 
       return RetVal;
 

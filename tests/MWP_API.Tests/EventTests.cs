@@ -137,6 +137,17 @@ namespace MWP_API.Tests
             Assert.Empty(f.Events.Now<FetchMailEventArgs>(e => true));
             Assert.Equal(2, f.Events.Now<MWPexceptionEventArgs>(e => true).Count);
             Assert.Contains(f.Events.Now<MWPexceptionEventArgs>(e => true), e => e.Message == "Empty UID in TriggerOnFetchEmail");
+
+            // An event that fails to parse is reported and dropped; the worker goes on.
+            f.Events.Clear();
+            MWPevents.PushEventStack("<EVENT><NAME>BROKEN</EVENT>");
+            MWPevents.PushEventStack(MailEv("MWPFETCHMAIL", "8"));
+            Assert.Equal("8", f.Events.WaitFor<FetchMailEventArgs>(e => true).Single().UID);
+            Assert.Contains(f.Events.Now<MWPexceptionEventArgs>(e => true), e => e.Xml.SelectSingleNode("EVENT/MWPEXCEPTION/ADDTXT").InnerText == "<EVENT><NAME>BROKEN</EVENT>");
+
+            // Markup and ampersands in an exception's text reach OnException as that text.
+            MWPevents.SendMWPexception("Markup", "aid", "a < b & c", "");
+            Assert.Equal("a < b & c", f.Events.Now<MWPexceptionEventArgs>(e => e.Source == "Markup").Single().Xml.SelectSingleNode("EVENT/MWPEXCEPTION/MESSAGE").InnerText);
         }
     }
 }
