@@ -339,11 +339,12 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// Runs until the stop flag is set. Any exception, such as a locked log file, ends the
-        /// thread for good and the queue is never drained after that.
+        /// Runs until the stop flag is set. An exception, such as a locked log file, costs the
+        /// line being written; the outer loop then goes on draining the queue.
         /// </summary>
         private static void LoggerThreadProc()
         {
+            while (!m_LoggerThreadStop)
             try
             {
                 while (!m_LoggerThreadStop)
@@ -376,14 +377,14 @@ namespace MWP_API
 
                         }
 
-                        StreamWriter sw = new StreamWriter(li.m_fname, true);
+                        using (StreamWriter sw = new StreamWriter(li.m_fname, true))
+                        {
+                            string logline = string.Format("{0}-{1}-{2} \t", li.m_dt.Month.ToString("00"), li.m_dt.Day.ToString("00"), li.m_dt.Year.ToString("0000"));
+                            logline += string.Format("{0}:{1}:{2}.{3}\t{4,-24}\t{5}\r\n", li.m_dt.Hour.ToString("00"), li.m_dt.Minute.ToString("00"),
+                                li.m_dt.Second.ToString("00"), li.m_dt.Millisecond.ToString("000"), li.m_Source, li.m_Msg);
 
-                        string logline = string.Format("{0}-{1}-{2} \t", li.m_dt.Month.ToString("00"), li.m_dt.Day.ToString("00"), li.m_dt.Year.ToString("0000"));
-                        logline += string.Format("{0}:{1}:{2}.{3}\t{4,-24}\t{5}\r\n", li.m_dt.Hour.ToString("00"), li.m_dt.Minute.ToString("00"),
-                            li.m_dt.Second.ToString("00"), li.m_dt.Millisecond.ToString("000"), li.m_Source, li.m_Msg);
-
-                        sw.Write(logline);
-                        sw.Close();
+                            sw.Write(logline);
+                        }
                     }
                     else Thread.Sleep(1);
                 }

@@ -75,8 +75,10 @@ namespace MWP_API
 
         public DateTime AddStoredCrashDate()
         {
-            m_LogDateMutex.WaitOne();
+            // The date is read before the list's mutex is taken: the marker read takes the log
+            // mutex, and the previews take the two in the order log mutex, then list mutex.
             DateTime dt = GetStoredCrashDate();
+            m_LogDateMutex.WaitOne();
             m_LogDates.Add(dt);
             m_LogDateMutex.ReleaseMutex();
             return dt;
@@ -85,18 +87,24 @@ namespace MWP_API
         /// <summary>
         /// The marker holds month-day-year, parsed as month/day/year with the invariant culture,
         /// whatever the machine's date order. When there is no marker the string is empty, the
-        /// Split gives one part, and the indexing throws while the mutex is still held.
+        /// Split gives one part, and the indexing throws; the mutex is released in finally.
         /// </summary>
         public DateTime GetStoredCrashDate()
         {
-            m_LogDateMutex.WaitOne();
             string DtGot = GetCrashDate();
-            string[] strDt = DtGot.Split('-');
-            string UsDate = string.Format("{0}/{1}/{2}", strDt[0], strDt[1], strDt[2]);
-            DateTime dt = System.Convert.ToDateTime(UsDate, System.Globalization.CultureInfo.InvariantCulture);
+            m_LogDateMutex.WaitOne();
+            try
+            {
+                string[] strDt = DtGot.Split('-');
+                string UsDate = string.Format("{0}/{1}/{2}", strDt[0], strDt[1], strDt[2]);
+                DateTime dt = System.Convert.ToDateTime(UsDate, System.Globalization.CultureInfo.InvariantCulture);
 
-            m_LogDateMutex.ReleaseMutex();
-            return dt;
+                return dt;
+            }
+            finally
+            {
+                m_LogDateMutex.ReleaseMutex();
+            }
         }
 
         public void ClearLogDateList()

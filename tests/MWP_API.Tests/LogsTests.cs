@@ -140,6 +140,12 @@ namespace MWP_API.Tests
             Assert.StartsWith("LOGS AUTOACCOUNT smtp.x.com 25 1 X X support@x.com", ApiBase.FromFile("AutoLogAccount.txt"));
             Assert.StartsWith("LOGS MANUALACCOUNT smtp.y.com 587 0 joe pw help@y.com", ApiBase.FromFile("ManualLogAccount.txt"));
 
+            // With no marker there is no stored date to fall back on: the preview fails, and the
+            // date list stays free for other threads.
+            MWPlogs.ResetCrashFlag();
+            Assert.Equal("", logs.AutoLogPreview(5, "note", "SUP-1"));
+            Assert.True(System.Threading.Tasks.Task.Run(() => logs.ClearLogDateList()).Wait(5000));
+
             api.APIlog("Preview", eLogLevel.info, "preview line 91c2");
             WaitForFile(Today("MWPapi.log"), "preview line 91c2");
             File.WriteAllText(Path.Combine(f.DataPath, "mwpstart.dat"), Day(DateTime.Today));
@@ -172,6 +178,15 @@ namespace MWP_API.Tests
             Assert.Equal(1, text.Split('\n').Count(l => l.Contains("MachineName: " + Environment.MachineName)));
             Assert.Equal(2, text.Split(new[] { "==================================================" }, StringSplitOptions.None).Length - 1);
             Assert.True(text.IndexOf("MachineName") < text.IndexOf("first 55aa") && text.IndexOf("first 55aa") < text.IndexOf("second 55aa"));
+
+            // A write that fails, the file being held without write sharing, costs that line and not the writer.
+            using (new FileStream(Today("Header.log"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                ApiBase.API_Logger("HeaderTest", eLogLevel.info, "lost 55aa", "Header");
+                Thread.Sleep(300);
+            }
+            ApiBase.API_Logger("HeaderTest", eLogLevel.info, "third 55aa", "Header");
+            Assert.Contains("third 55aa", WaitForFile(Today("Header.log"), "third 55aa"));
 
             ApiBase.ToFile("note.txt", "kept text");
             Assert.True(ApiBase.FileExists("note.txt"));
