@@ -382,10 +382,15 @@ namespace MWP_API
 
             foreach (System.Diagnostics.Process proc in procs)
             {
-                if (proc.ProcessName.StartsWith(EXEname))
+                // A process that has ended since the list was taken has no name to read.
+                try
                 {
-                    return true;
+                    if (proc.ProcessName.StartsWith(EXEname))
+                    {
+                        return true;
+                    }
                 }
+                catch (InvalidOperationException) { }
             }
 
             return false;
@@ -583,11 +588,15 @@ namespace MWP_API
 
             foreach (System.Diagnostics.Process proc in procs)
             {
-                if (proc.ProcessName.StartsWith(EXEname) || proc.ProcessName.StartsWith("MWPapp"))
+                try
                 {
-                    string result = m_CmndSock.SendCmnd("MWPCMND QUIT ");
-                    break;
+                    if (proc.ProcessName.StartsWith(EXEname) || proc.ProcessName.StartsWith("MWPapp"))
+                    {
+                        string result = m_CmndSock.SendCmnd("MWPCMND QUIT ");
+                        break;
+                    }
                 }
+                catch (InvalidOperationException) { }
             }
 
             int timeout = Timeout_Secs;
@@ -602,7 +611,8 @@ namespace MWP_API
 
                 foreach (System.Diagnostics.Process proc in procs)
                 {
-                    if (proc.ProcessName.StartsWith(EXEname)) ServerRunning = true;
+                    try { if (proc.ProcessName.StartsWith(EXEname)) ServerRunning = true; }
+                    catch (InvalidOperationException) { }
                 }
 
                 if (!ServerRunning)

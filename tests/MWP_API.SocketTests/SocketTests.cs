@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -56,8 +57,14 @@ namespace MWP_API.SocketTests
             };
             Thread other = new Thread(() => calls(20));
             other.Start();
+            // Processes that end while the calls look for the server's process cost no call.
+            bool done = false;
+            Thread brief = new Thread(() => { while (!done) using (Process p = Process.Start("true")) p.WaitForExit(); }) { IsBackground = true };
+            brief.Start();
             calls(0);
             other.Join();
+            done = true;
+            brief.Join();
             Assert.All(got, r => Assert.Contains("<APPVER>", r));
             Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open + 2);
 
