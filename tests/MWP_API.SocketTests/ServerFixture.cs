@@ -81,9 +81,7 @@ namespace MWP_API.SocketTests
         {
             if (!CmndSock.SendCmnd("MWPCMND VERSION ", 500).StartsWith("<EXCEPTION>"))
                 CmndSock.SendCmnd("MWPCMND QUIT ");
-            // The event thread waits in Receive: one datagram lets it see the stop.
             EventSock.Shutdown();
-            using (UdpClient wake = new UdpClient()) wake.Send(new byte[] { 0 }, 1, new IPEndPoint(IPAddress.Loopback, EventPort));
             Events.Shutdown();
         }
     }

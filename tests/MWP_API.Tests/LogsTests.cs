@@ -27,7 +27,7 @@ namespace MWP_API.Tests
             return File.Exists(file) ? ReadShared(file) : "";
         }
 
-        /// <summary>Reads without denying writes: under Mono a log file held open for reading makes the log writer's next append throw, which ends its thread.</summary>
+        /// <summary>Reads without denying writes: under Mono a log file held open for reading makes the log writer's next append throw, and that line is lost.</summary>
         static string ReadShared(string file)
         {
             using (StreamReader r = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd();
