@@ -584,19 +584,9 @@ namespace MWP_API
                 return;
             }
 
-            Process[] procs = System.Diagnostics.Process.GetProcesses();
-
-            foreach (System.Diagnostics.Process proc in procs)
+            if (ProcessRunning(EXEname) || ProcessRunning("MWPapp"))
             {
-                try
-                {
-                    if (proc.ProcessName.StartsWith(EXEname) || proc.ProcessName.StartsWith("MWPapp"))
-                    {
-                        string result = m_CmndSock.SendCmnd("MWPCMND QUIT ");
-                        break;
-                    }
-                }
-                catch (InvalidOperationException) { }
+                string result = m_CmndSock.SendCmnd("MWPCMND QUIT ");
             }
 
             int timeout = Timeout_Secs;
@@ -605,15 +595,7 @@ namespace MWP_API
 
             while ((--timeout) > 0)
             {
-                Boolean ServerRunning = false;
-
-                procs = System.Diagnostics.Process.GetProcesses();
-
-                foreach (System.Diagnostics.Process proc in procs)
-                {
-                    try { if (proc.ProcessName.StartsWith(EXEname)) ServerRunning = true; }
-                    catch (InvalidOperationException) { }
-                }
+                Boolean ServerRunning = ProcessRunning(EXEname);
 
                 if (!ServerRunning)
                 {
