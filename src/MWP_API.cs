@@ -680,19 +680,19 @@ namespace MWP_API
                     m_api.SetSettingXml(XMLdoc);
                 }
 
-                string MostRecentUnlockCode;
+                string LogAccountCmnd;
                 string Response;
 
                 if (FileExists("AutoLogAccount.txt"))
                 {
-                    MostRecentUnlockCode = FromFile("AutoLogAccount.txt");
-                    Response = m_CmndSock.SendCmnd(MostRecentUnlockCode, 30000);
+                    LogAccountCmnd = FromFile("AutoLogAccount.txt");
+                    Response = m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
                 }
 
                 if (FileExists("ManualLogAccount.txt"))
                 {
-                    MostRecentUnlockCode = FromFile("ManualLogAccount.txt");
-                    Response = m_CmndSock.SendCmnd(MostRecentUnlockCode, 30000);
+                    LogAccountCmnd = FromFile("ManualLogAccount.txt");
+                    Response = m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
                 }
 
             }

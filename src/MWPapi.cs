@@ -1455,13 +1455,13 @@ namespace MWP_API
         {
             get 
             {
-                XmlDocument clone = new XmlDocument();
+                XmlDocument list;
                 m_DeletetionListItemsMutex.WaitOne();
                 // The returned object is the live list itself, not a copy. The mutex covers only
                 // the moment of assignment.
-                clone = m_DelListXml;
+                list = m_DelListXml;
                 m_DeletetionListItemsMutex.ReleaseMutex();
-                return clone;
+                return list;
             }
         }
 
@@ -2634,12 +2634,12 @@ namespace MWP_API
         {
             get
             {
-                XmlDocument clone = new XmlDocument();
+                XmlDocument list;
                 m_ExclutionListMutex.WaitOne();
                 // Returns the live list, not a copy.
-                clone = m_ExclutionListXml;
+                list = m_ExclutionListXml;
                 m_ExclutionListMutex.ReleaseMutex();
-                return clone;
+                return list;
             }
         }
         

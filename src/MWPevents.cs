@@ -15,7 +15,7 @@ namespace MWP_API
     {
         #region Private Data members
 
-        private volatile bool m_WatchdogThreadStop=false;
+        private volatile bool m_EventThreadStop=false;
 
         // note:  called by static methods
         private static Mutex    m_EventMutex = new Mutex();
@@ -163,7 +163,7 @@ namespace MWP_API
 
         #endregion
 
-        #region TriggerOnException
+        #region ExceptionEventEnable
 
         public bool ExceptionEventEnable
         {
@@ -299,7 +299,7 @@ namespace MWP_API
             // replaces the sink and starts another worker on the same queue.
             ApiBase.m_EventSink = this;
 
-            m_WatchdogThreadStop = false;
+            m_EventThreadStop = false;
 
             // The thread is not a background thread, so it keeps the process alive until Shutdown
             // sets the stop flag.
@@ -322,7 +322,7 @@ namespace MWP_API
         }
 
         /// <summary>
-        ///     disable and flush events, stop watch dog thread
+        ///     disable and flush events, stop the event thread
         /// </summary>
         public void Shutdown()
         {
@@ -331,7 +331,7 @@ namespace MWP_API
                 // The queue is cleared before the stop flag is set, so events that arrive between
                 // these two lines may still be dispatched once.
                 PurgeAllEvents();
-                m_WatchdogThreadStop=true;
+                m_EventThreadStop=true;
             }
             catch (Exception exp)
             {
@@ -575,9 +575,9 @@ namespace MWP_API
             try
             {
 
-                // m_WatchdogThreadStop is checked once per iteration and is volatile, so the
+                // m_EventThreadStop is checked once per iteration and is volatile, so the
                 // change made by Shutdown is seen here without a lock.
-                while (!m_WatchdogThreadStop)
+                while (!m_EventThreadStop)
                 {
 
                     try

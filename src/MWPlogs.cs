@@ -124,10 +124,10 @@ namespace MWP_API
         {
             m_LogDateMutex.WaitOne();
 
-            List<DateTime> GetListClone = m_LogDates;
+            List<DateTime> LogDates = m_LogDates;
             
             m_LogDateMutex.ReleaseMutex();
-            return GetListClone;
+            return LogDates;
         }
 
         /// <summary>
