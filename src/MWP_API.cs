@@ -163,8 +163,8 @@ namespace MWP_API
 
                         for (int i = 0; i < RxSize; i++)
                         {
-                            if (RxBytes[i] == (Byte)2 && (idxStart == -1)) idxStart = i;
-                            if (RxBytes[i] == (Byte)3 && (idxEnd == -1)) idxEnd = i;
+                            if (RxBytes[i] == 2 && (idxStart == -1)) idxStart = i;
+                            if (RxBytes[i] == 3 && (idxEnd == -1)) idxEnd = i;
                         }
 
                         //--------------------------------------------------------------------------------------

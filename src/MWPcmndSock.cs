@@ -117,8 +117,6 @@ namespace MWP_API
 				Tout_mS *= 4;
 			else if(CPUcount == 2)
 				Tout_mS *= 2;
-			else
-				Tout_mS = Tout_mS;
 
 			if(CPU > 90)
 				Tout_mS *= 2;
@@ -155,7 +153,7 @@ namespace MWP_API
                 RetValStr = "";
                 // The deadline is taken after the send, so connect and send time are not counted
                 // in it.
-                DateTime ResponseTimeout = System.DateTime.Now.AddMilliseconds((double)Tout_mS);
+                DateTime ResponseTimeout = System.DateTime.Now.AddMilliseconds(Tout_mS);
 
                 // wait for the response data to become available
 
@@ -319,8 +317,6 @@ namespace MWP_API
 				Tout_mS *= 4;
 			else if(CPUcount == 2)
 				Tout_mS *= 2;
-			else
-				Tout_mS = Tout_mS;
 
 			if(CPU > 90)
 				Tout_mS *= 2;
@@ -354,7 +350,7 @@ namespace MWP_API
                     throw(new Exception("m_Sock.Send Failed"));
 
                 RetValStr = "";
-                DateTime ResponseTimeout = System.DateTime.Now.AddMilliseconds((double)Tout_mS);
+                DateTime ResponseTimeout = System.DateTime.Now.AddMilliseconds(Tout_mS);
 
                 // wait for the response data to become available
 
