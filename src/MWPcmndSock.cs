@@ -61,7 +61,7 @@ namespace MWP_API
 		public string SendCmnd(string Cmnd)
 		{
 			// 10000 mS is the base timeout. It is scaled later for CPU count and load.
-			return SendCmnd(Cmnd, 10000);
+			return SendCmnd(Cmnd, Settings.DefaultCommandSendTout_mS);
 		}
 
         public string SendCmnd(string Cmnd, int Tout_mS)
