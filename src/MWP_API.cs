@@ -263,7 +263,7 @@ namespace MWP_API
             doc.Load(FileName);
 
             string LangPath = "Language/TellAFriend/Message";
-            XmlNode node = GetMessageParts(doc, LangPath, ref Subject, ref Message);
+            GetMessageParts(doc, LangPath, ref Subject, ref Message);
         }
 
         public XmlNode GetMessageParts(XmlDocument doc, string XmlPath, ref string Subject, ref string Message)
@@ -586,7 +586,7 @@ namespace MWP_API
 
             if (ProcessRunning(EXEname) || ProcessRunning("MWPapp"))
             {
-                string result = m_CmndSock.SendCmnd("MWPCMND QUIT ");
+                m_CmndSock.SendCmnd("MWPCMND QUIT ");
             }
 
             int timeout = Timeout_Secs;
@@ -681,18 +681,17 @@ namespace MWP_API
                 }
 
                 string LogAccountCmnd;
-                string Response;
 
                 if (FileExists("AutoLogAccount.txt"))
                 {
                     LogAccountCmnd = FromFile("AutoLogAccount.txt");
-                    Response = m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
+                    m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
                 }
 
                 if (FileExists("ManualLogAccount.txt"))
                 {
                     LogAccountCmnd = FromFile("ManualLogAccount.txt");
-                    Response = m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
+                    m_CmndSock.SendCmnd(LogAccountCmnd, 30000);
                 }
 
             }
@@ -723,8 +722,6 @@ namespace MWP_API
         public List<RegExFilter> FetchAllFilters()
         {
             XmlDocument XMLnodes = new XmlDocument();
-
-            RegExFilter rx = new RegExFilter();
 
             m_ChangeMutex.WaitOne();
             try

@@ -1421,7 +1421,6 @@ namespace MWP_API
                     XmlElement elm = m_DelListXml.CreateElement(IdentUpper);
                     m_DelListXml.DocumentElement.AppendChild(elm);
                 }
-                XmlNodeList nodes = m_DelListXml.SelectNodes("DELETE/" + IdentUpper + "/UID");
                 XmlNode parent = m_DelListXml.SelectSingleNode("DELETE/" + IdentUpper);
                 XmlElement el = m_DelListXml.CreateElement("UID");
                 parent.AppendChild(el);
@@ -2206,7 +2205,6 @@ namespace MWP_API
             try
             {
           
-                XmlNodeList nodes = m_RemoveCacheItemsXml.SelectNodes("UIDLIST/UID");
                 XmlNode parent = m_RemoveCacheItemsXml.SelectSingleNode("UIDLIST");
                 XmlElement el;
 
@@ -2240,7 +2238,6 @@ namespace MWP_API
             m_RemoveCacheItemsMutex.WaitOne();
             try
             {
-                XmlNodeList nodes = m_RemoveCacheItemsXml.SelectNodes("UIDLIST/UID");
                 XmlNode parent = m_RemoveCacheItemsXml.SelectSingleNode("UIDLIST");
                 XmlElement el = m_RemoveCacheItemsXml.CreateElement("UID");
                 parent.AppendChild(el);
@@ -2339,7 +2336,6 @@ namespace MWP_API
                 XmlElement elm = m_SendListXml.CreateElement(IdentUpper.ToUpper());
                 m_SendListXml.DocumentElement.AppendChild(elm);                
             }
-            XmlNodeList nodes = m_SendListXml.SelectNodes("SEND/" + IdentUpper + "/UID");
             XmlNode parent = m_SendListXml.SelectSingleNode("SEND/" + IdentUpper);
             XmlElement el = m_SendListXml.CreateElement("UID");
             parent.AppendChild(el);
@@ -2668,7 +2664,6 @@ namespace MWP_API
         {
             m_ExclutionListMutex.WaitOne();            
             // Duplicates are not filtered out.
-            XmlNodeList nodes = m_ExclutionListXml.SelectNodes("EXCLUDE/UID");
             XmlNode parent = m_ExclutionListXml.SelectSingleNode("EXCLUDE");
             XmlElement el = m_ExclutionListXml.CreateElement("UID");
             parent.AppendChild(el);
@@ -3563,7 +3558,6 @@ namespace MWP_API
             {
                 AccountHash = AccountHash.Trim();
                 AccountHash = AccountHash.Replace(' ', '_');
-                XmlNodeList nodes = m_AssignCorpusItemsXml.SelectNodes("ASSIGNLIST/ASSIGNMENT");
                 XmlNode parent = m_AssignCorpusItemsXml.SelectSingleNode("ASSIGNLIST");
 
                 XmlElement el = m_AssignCorpusItemsXml.CreateElement("ASSIGNMENT");
@@ -3678,7 +3672,6 @@ namespace MWP_API
             {
                 AccountName = AccountName.Trim();
                 AccountName = AccountName.Replace(' ', '_');
-                XmlNodeList nodes = m_CachedXtraDataItemsXml.SelectNodes("XTRALIST/XTRA");
                 XmlNode parent = m_CachedXtraDataItemsXml.SelectSingleNode("XTRALIST");
 
                 XmlElement el = m_CachedXtraDataItemsXml.CreateElement("XTRA");
@@ -3776,7 +3769,7 @@ namespace MWP_API
             {
                 // The saved file is sent as a whole command, exactly as written.
                 string Cmnd = FromFile(filex);				
-                string s=m_CmndSock.SendCmnd(Cmnd, 30000);
+                m_CmndSock.SendCmnd(Cmnd, 30000);
             }
         }
 
@@ -3787,7 +3780,7 @@ namespace MWP_API
             if (FileExists(filex))
             {
                 string Cmnd = FromFile(filex);
-                string s = m_CmndSock.SendCmnd(Cmnd, 30000);
+                m_CmndSock.SendCmnd(Cmnd, 30000);
             }
         }
 
@@ -3798,7 +3791,7 @@ namespace MWP_API
             if (FileExists(filex))
             {
                 string Cmnd = FromFile(filex);
-                string s = m_CmndSock.SendCmnd(Cmnd, 30000);
+                m_CmndSock.SendCmnd(Cmnd, 30000);
             }
         }
 
@@ -3814,7 +3807,6 @@ namespace MWP_API
         {
             try
             {
-                MWPdatabaseMetrics metrics = new MWPdatabaseMetrics();
                 XmlDocument response = new XmlDocument();
                 String cmnd = "MWPCMND DBUPGRADECHECK ";
 
@@ -3822,9 +3814,8 @@ namespace MWP_API
 
                 response.LoadXml(xml);
                 
-                // The metrics object is built from the reply. The default instance created above
-                // is replaced.
-                metrics = new MWPdatabaseMetrics(response);
+                // The metrics object is built from the reply.
+                MWPdatabaseMetrics metrics = new MWPdatabaseMetrics(response);
 
                 //Convert Response Xml to MWPdatabaseMetrics
                 return metrics;

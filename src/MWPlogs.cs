@@ -473,8 +473,6 @@ namespace MWP_API
             m_LogMutex.WaitOne();
             try
             {
-                DateTime dt = System.DateTime.Now;
-
                 string fname = m_ShutdownFile;
 
                 string stCommand = "LOGS PING ";
