@@ -485,8 +485,7 @@ namespace MWP_API
             System.DateTime Stop = System.DateTime.Now;
             // Counts from Startdatetime, which stays 1 Jan 2001 unless a derived class sets it.
             long nTicks = Stop.Ticks - Startdatetime.Ticks;
-            System.TimeSpan Duration = new System.TimeSpan(nTicks);
-            return Duration;
+            return new System.TimeSpan(nTicks);
         }
         #region Base64 encode
 
@@ -498,8 +497,7 @@ namespace MWP_API
         protected string ToBase64String(string clear)
         {
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(clear);
-            string sb64 = System.Convert.ToBase64String(bytes);
-            return sb64;
+            return System.Convert.ToBase64String(bytes);
         }
 
         /// <summary>
@@ -510,8 +508,7 @@ namespace MWP_API
         protected string FromBase64String(string sb64)
         {
             byte[] bytes = System.Convert.FromBase64String(sb64);
-            string text = System.Text.Encoding.UTF8.GetString(bytes);
-            return text;
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
         #endregion
 

@@ -312,9 +312,7 @@ namespace MWP_API
 
                 Byte[] Utf8Bytes = Encoding.UTF8.GetBytes(MessageTemplate);
 
-                string Utf8String = Encoding.UTF8.GetString(Utf8Bytes, 0, Utf8Bytes.Length);
-
-                return Utf8String;
+                return Encoding.UTF8.GetString(Utf8Bytes, 0, Utf8Bytes.Length);
             }
             catch (Exception ex)
             {
@@ -870,9 +868,7 @@ namespace MWP_API
 
                 XMLnodes.LoadXml(FilterXml);
 
-                RegExFilter rx = new RegExFilter(XMLnodes.DocumentElement);
-
-                return rx;
+                return new RegExFilter(XMLnodes.DocumentElement);
             }
             finally
             {
@@ -887,11 +883,7 @@ namespace MWP_API
 
         public string[] GetFixedFilterFieldsArray()
         {
-            string FixedFields = GetFixedFilterFields();
-
-            string[] FixedFieldsArray = FixedFields.Split(new char[] { ',' });
-
-            return FixedFieldsArray;
+            return GetFixedFilterFields().Split(new char[] { ',' });
         }
     }
 

@@ -346,8 +346,7 @@ namespace MWP_API
         /// </summary>
         internal string SendCommand(string Cmnd,int tout)
         { 
-            string ret = m_CmndSock.SendCmnd(Cmnd, tout);
-            return ret;
+            return m_CmndSock.SendCmnd(Cmnd, tout);
         }
 
         public string Version()
@@ -790,7 +789,7 @@ namespace MWP_API
                 // An empty document has no IMAP node, so POP3 sends a parameter count of 0.
                 XmlDocument doc = new XmlDocument();
 
-                string ret = QueFetchAccount(AccountNameText,
+                return QueFetchAccount(AccountNameText,
                                                  AccountNameHash,
                                                  eAccountType.ePOP3,
                                                  host,
@@ -806,7 +805,6 @@ namespace MWP_API
                                                  OptionBits,
                                                  doc
                                                  );
-                return ret;
             }
             finally
             {
@@ -837,7 +835,7 @@ namespace MWP_API
             m_FetchMutex.WaitOne();
             try
             {
-                string ret = QueFetchAccount(AccountNameText,
+                return QueFetchAccount(AccountNameText,
                                                  AccountNameHash,
                                                  eAccountType.eIMAP4,
                                                  host,
@@ -853,7 +851,6 @@ namespace MWP_API
                                                  OptionBits,
                                                  AddXml
                                                  );
-                return ret;
             }
             finally
             {
@@ -991,7 +988,7 @@ namespace MWP_API
             try
             {
                 XmlDocument doc = new XmlDocument();
-                string ret= DoFetchMessage(
+                return DoFetchMessage(
                                             uid,
                                             AccountNameText,
                                             AccountNameHash,
@@ -1007,7 +1004,6 @@ namespace MWP_API
                                             OptionBits,
                                             doc
                                            );
-                return ret;
             }
             finally
             {
@@ -1035,7 +1031,7 @@ namespace MWP_API
             m_FetchMutex.WaitOne();
             try
             {
-                string ret = DoFetchMessage(
+                return DoFetchMessage(
                                           uid,
                                           AccountNameText,
                                           AccountNameHash,
@@ -1051,7 +1047,6 @@ namespace MWP_API
                                           OptionBits,
                                           AddXml
                      );
-                return ret;
             }
             finally
             {
@@ -2800,9 +2795,7 @@ namespace MWP_API
             // The XML is encoded to UTF-8 bytes and then Base64 so it fits in one token.
             byte[] bytes = Encoding.UTF8.GetBytes(xml);
             Cmnd += Convert.ToBase64String(bytes) + " ";
-            string x = m_CmndSock.SendCmnd(Cmnd);
-
-            return x;
+            return m_CmndSock.SendCmnd(Cmnd);
         }
 
         public XmlDocument GetCachedXtra(string Account, string uid)
@@ -2825,9 +2818,7 @@ namespace MWP_API
             Cmnd += "DELXTRA ";
             Cmnd += Account + " ";
             Cmnd += uid + " ";
-            string x = m_CmndSock.SendCmnd(Cmnd);
-
-            return x;
+            return m_CmndSock.SendCmnd(Cmnd);
         }
 
         /// <summary>
@@ -3078,8 +3069,7 @@ namespace MWP_API
             Cmnd += ParamCount.ToString() + " ";
             Cmnd += s;
             //20 secs                               
-            string xml= m_CmndSock.SendCmnd(Cmnd,20000);
-            return xml;
+            return m_CmndSock.SendCmnd(Cmnd,20000);
         }//EOM
         #endregion // RBL1 KNOBS
 
@@ -3424,8 +3414,7 @@ namespace MWP_API
             string Cmnd = "FILTER ";
             Cmnd += "REGEX ";
             Cmnd += "GETLIST ";
-            string s = m_CmndSock.SendCmnd(Cmnd, 10000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 10000);
         }
 
         internal string GetRegEx(string FilterName)
@@ -3434,8 +3423,7 @@ namespace MWP_API
             Cmnd += "REGEX ";
             Cmnd += "GETREGEX ";
             Cmnd += FilterName + " ";
-            string s = m_CmndSock.SendCmnd(Cmnd, 10000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 10000);
         }
 
         internal string AddRegEx(RegExFilter RegEx)
@@ -3445,8 +3433,7 @@ namespace MWP_API
             Cmnd += "ADD ";
             // The filter serialises itself to Base64.
             Cmnd += RegEx.ToBase64String() + " ";
-            string s = m_CmndSock.SendCmnd(Cmnd, 10000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 10000);
         }
 
         internal string SyncAllRegEx(List<RegExFilter> RegExs)
@@ -3465,8 +3452,7 @@ namespace MWP_API
             // The command is saved to regex.txt, which SendCurrentRegEx later replays unchanged.
             ToFile("regex.txt", Cmnd);
             //30 secs
-            string s = m_CmndSock.SendCmnd(Cmnd, 30000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 30000);
         }
 
         internal string DeleteRegEx(string RegExName)
@@ -3475,8 +3461,7 @@ namespace MWP_API
             Cmnd += "REGEX ";
             Cmnd += "DEL ";
             Cmnd += RegExName + " ";
-            string s = m_CmndSock.SendCmnd(Cmnd, 10000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 10000);
         }
 
         internal string ClearAllRegEx()
@@ -3484,8 +3469,7 @@ namespace MWP_API
             string Cmnd = "FILTER ";
             Cmnd += "REGEX ";
             Cmnd += "CLEAR ";
-            string s = m_CmndSock.SendCmnd(Cmnd, 20000);
-            return s;
+            return m_CmndSock.SendCmnd(Cmnd, 20000);
         }
 
         #endregion //REGEX FILTERS
@@ -3814,11 +3798,8 @@ namespace MWP_API
 
                 response.LoadXml(xml);
                 
-                // The metrics object is built from the reply.
-                MWPdatabaseMetrics metrics = new MWPdatabaseMetrics(response);
-
                 //Convert Response Xml to MWPdatabaseMetrics
-                return metrics;
+                return new MWPdatabaseMetrics(response);
             }
             catch (Exception ex)
             {

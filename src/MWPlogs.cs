@@ -152,9 +152,7 @@ namespace MWP_API
 
                 // The leading and trailing spaces in each field are part of the command format, so
                 // every argument ends with a space.
-                string stResp =  m_mwapi.SendCommand(stCommand, 30000); ;
-
-                return stResp;  
+                return m_mwapi.SendCommand(stCommand, 30000);
             }
             catch(Exception e)
             {
