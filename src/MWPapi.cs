@@ -934,8 +934,7 @@ namespace MWP_API
             // This field is always "1" for QUEFETCH. DoFetchMessage sends "0" in the same
             // position.
             Cmnd += "1 ";
-            int opts = (int)OptionBits;
-            Cmnd += opts.ToString() + " ";
+            Cmnd += ((int)OptionBits).ToString() + " ";
 
             string imaps = "";            
             int ParamCount = 0;
@@ -1118,8 +1117,7 @@ namespace MWP_API
                 Cmnd += "1 ";
             else
                 Cmnd += "0 ";
-            int opts = (int)OptionBits;
-            Cmnd += opts.ToString() + " ";
+            Cmnd += ((int)OptionBits).ToString() + " ";
 
             string imaps = "";
             int ParamCount = 0;
@@ -1510,9 +1508,7 @@ namespace MWP_API
             Cmnd.Append(password + " ");
             Cmnd.Append(Convert.ToInt32(LoginType).ToString() + " ");
             Cmnd.Append(Convert.ToInt32(SSLmode).ToString() + " ");
-            int opts = (int)OptionBits;
-          
-            Cmnd.Append(opts.ToString() + " ");
+            Cmnd.Append(((int)OptionBits).ToString() + " ");
 
             // The list is read under its mutex, and the send happens after release, so the socket
             // call never holds the lock.

@@ -251,8 +251,7 @@ namespace MWP_API
 				string cmnd = Cmnd;
 
 				// Only the first 40 characters of the command are logged.
-				int len = Cmnd.Length;
-				if(len >40)cmnd = Cmnd.Substring(0,40);
+				if(Cmnd.Length >40)cmnd = Cmnd.Substring(0,40);
 
 				ApiBase.API_Logger(Ex.Source, eLogLevel.info, cmnd + "\t" + RetValStr);
 				return("<EXCEPTION>" + Ex.Message + "</EXCEPTION>");
@@ -438,8 +437,7 @@ namespace MWP_API
 
 				string cmnd = Cmnd;
 
-				int len = Cmnd.Length;
-				if(len >40)cmnd = Cmnd.Substring(0,40);
+				if(Cmnd.Length >40)cmnd = Cmnd.Substring(0,40);
 
 				ApiBase.API_Logger(Ex.Source, eLogLevel.info, cmnd + "\t" + RetValStr);
 				return("<EXCEPTION>" + Ex.Message + "</EXCEPTION>");

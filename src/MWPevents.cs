@@ -477,13 +477,12 @@ namespace MWP_API
             // Entries are removed from index 0, so the order is FIFO despite the "stack" name.
             // RemoveAt(0) shifts the whole list, so each pop costs O(n) while the mutex is held.
             string sxml = "";
-			int apos = 0;
             try
             {
                 if (m_EventStack.Count > 0)
                 {
-                    sxml = m_EventStack[apos];
-                    m_EventStack.RemoveAt(apos);	// alway remove it from beginning
+                    sxml = m_EventStack[0];
+                    m_EventStack.RemoveAt(0);	// alway remove it from beginning
                 }
             }
             catch 
